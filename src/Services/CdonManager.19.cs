@@ -1,0 +1,180 @@
+using System.Globalization;
+using MelveVo.Plugin.Marketplace.Cdon.Api;
+using MelveVo.Plugin.Marketplace.Cdon.Domain;
+using Newtonsoft.Json;
+using Nop.Core;
+using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Common;
+using Nop.Core.Domain.Customers;
+using Nop.Services.Catalog;
+using Nop.Services.Common;
+using Nop.Services.Customers;
+using Nop.Services.Discounts;
+using Nop.Services.Logging;
+using Nop.Services.Media;
+using Nop.Services.Orders;
+using Nop.Services.Seo;
+using Nop.Services.Shipping;
+using Nop.Services.Stores;
+using Nop.Services.Tax;
+
+namespace MelveVo.Plugin.Marketplace.Cdon.Services;
+
+public partial class CdonManager
+{
+    /// <summary>
+    /// Uploads the changed prices and stock of the articles
+    /// </summary>
+    public async Task ExportDataAsync(CdonAccount account, CdonRunResult result,
+        IList<CdonArticle> articles = null, int maxUpdates = int.MaxValue, bool force = false)
+    {
+        Customer virtualCustomer = null;
+        string payloadError = null;
+
+        if (account.UploadPrices)
+        {
+            try
+            {
+                virtualCustomer = await GetOrCreateCustomerAsync(account.VirtualCustomerEmail, account.StoreId);
+            }
+            catch (NopException ex)
+            {
+                payloadError = ex.Message + c.a("", 61956);
+            }
+        }
+
+        var created = 0;
+        var prices = 0;
+        var stock = 0;
+        var toRetry = new List<string>();
+        var batch = new List<PriceStockUpdate>();
+        var actions = 0;
+        var stop = false;
+
+        async Task FlushAsync()
+        {
+            if (!batch.Any())
+                return;
+
+            await FlushBatchAsync(account, batch, result);
+
+            foreach (var item in batch)
+            {
+                if (item.Prices != null)
+                {
+                    item.Article.LastPrices = CdonArticleBuilder.FormatPrices(item.Prices);
+                    prices++;
+                }
+
+                if (item.Stock.HasValue)
+                {
+                    item.Article.LastStock = item.Stock;
+                    stock++;
+                }
+            }
+
+            batch.Clear();
+            actions = 0;
+        }
+
+        var lastId = 0;
+        while (created < maxUpdates && !stop)
+        {
+            var page = articles ?? await _articleService.GetPriceStockArticlesAsync(account.Id, lastId, CdonDefaults.PriceStockPageSize);
+            if (!page.Any())
+                break;
+
+            lastId = page.Max(article => article.Id);
+
+            //preloaded products and combinations for this page, so we don't hit DB per each article
+            var products = (await _productService.GetProductsByIdsAsync(page.Select(article => article.ProductId).Distinct().ToArray()))
+                .ToDictionary(product => product.Id);
+            var combinationIds = page.Where(article => article.CombinationId > 0).Select(article => article.CombinationId).Distinct().ToArray();
+            var combinations = combinationIds.Any()
+                ? (await _productAttributeCombinationRepository.Table.Where(combination => combinationIds.Contains(combination.Id)).ToListAsync())
+                    .ToDictionary(combination => combination.Id)
+                : new Dictionary<int, ProductAttributeCombination>();
+
+            foreach (var article in page)
+            {
+                if (created >= maxUpdates || stop)
+                    break;
+
+                try
+                {
+                    var product = products.GetValueOrDefault(article.ProductId);
+                    var combination = combinations.GetValueOrDefault(article.CombinationId);
+
+                    IList<ArticlePrice> prices2 = null;
+                    if (account.UploadPrices && product != null && payloadError == null)
+                    {
+                        var (price, priceError) = await _articleBuilder.GetPricesAsync(account, product, combination, virtualCustomer);
+                        prices2 = price;
+
+                        //in case the payload failed because of missing mandatory data, stop the whole run
+                        if (prices2 == null && priceError?.StartsWith(c.a("", 61961), StringComparison.InvariantCultureIgnoreCase) == true)
+                            payloadError = priceError + c.a("", 57523);
+                        else if (prices2 == null)
+                            toRetry.Add(article.Sku + c.a("", 63488) + priceError);
+                    }
+
+                    int? priceStock = null;
+                    if (account.UploadStock)
+                        priceStock = await _articleBuilder.GetStockAsync(account, product, combination, article.CombinationId > 0);
+
+                    var formattedPrices = CdonArticleBuilder.FormatPrices(prices2);
+                    var priceChanged = prices2 != null && (force || !string.Equals(article.LastPrices, formattedPrices, StringComparison.InvariantCultureIgnoreCase));
+                    var stockChanged = priceStock.HasValue && (force ? true : article.LastStock != priceStock);
+
+                    //push the data only when it was generated and has changed
+                    if (priceChanged || stockChanged)
+                    {
+                        var weight = (priceChanged ? 1 : 0) + (stockChanged ? 1 : 0);
+
+                        //flush not to exceed the batch size (2 actions per article at most)
+                        if (actions + weight > CdonDefaults.BulkBatchSize)
+                            await FlushAsync();
+
+                        if (stop)
+                            break;
+
+                        result.Processed++;
+                        created++;
+                        batch.Add(new PriceStockUpdate
+                        {
+                            Article = article,
+                            Prices = priceChanged ? prices2 : null,
+                            Stock = stockChanged ? priceStock : null
+                        });
+                        actions += weight;
+                    }
+                }
+                catch (Exception exception)
+                {
+                    result.Failed++;
+                    await _logService.LogAsync(account, CdonLogType.PriceStock, CdonLogLevel.Error,
+                        c.a("", 59252) + article.Sku + c.a("", 61400) + exception.Message,
+                        exception.ToString(), 0, article.ProductId, article.Sku);
+                }
+            }
+
+            if (articles != null)
+                break;
+        }
+
+        //send what is left in the batch
+        if (!stop)
+            await FlushAsync();
+
+        if (!string.IsNullOrEmpty(payloadError))
+            await _logService.LogAsync(account, CdonLogType.PriceStock, CdonLogLevel.Warning, payloadError);
+
+        if (toRetry.Any())
+            await _logService.LogAsync(account, CdonLogType.PriceStock, CdonLogLevel.Warning,
+                toRetry.Count + c.a("", 62478), string.Join(Environment.NewLine, toRetry.Take(500)));
+
+        if (prices > 0 || stock > 0)
+            await _logService.LogAsync(account, CdonLogType.PriceStock, CdonLogLevel.Success,
+                string.Format(CultureInfo.InvariantCulture, c.a("", 59368), prices, stock));
+    }
+}
