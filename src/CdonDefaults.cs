@@ -351,5 +351,45 @@ namespace MelveVo.Plugin.Marketplace.Cdon
         public static string HideOrderBlock => StringTable.Get($"", 63694);
 
         public static char[] LineSeparators { get; } = new[] { '\r', '\n' };
+
+        public const string SwedenMarket = "58202";
+
+        public const string DenmarkMarket = "58220";
+
+        public const string FinlandMarket = "61130";
+
+        public const string NorwayMarket = "57562";
+
+        public static string MarketCodesSeparator => ", ";
+
+        public static string InternationalEnglish => Languages[^1];
+
+        public static string NotFoundMarketplaceArticle => ErrorArticleDoesNotExist;
+
+        public static string MessageSeparator => ": ";
+
+        public static string AlreadyNotFoundText => " (already missing on CDON)";
+
+        public static string CountLabelFormat => "{0}: {1}";
+
+        public static string CountSeparator => ", ";
+
+        public static string DefaultValueText => "MelveVo.Cdon.Main.Plugin.Default.Text";
+
+        public const string PluginMvcPath = "~/Plugins/Marketplace.Cdon";
+
+        public const string AdminViewPath = PluginMvcPath + "/Areas/Admin/Views";
+
+        public static string AccountListView => AdminViewPath + "/CdonAccount/List.cshtml";
+
+        public static string AccountView => AdminViewPath + "/CdonAccount/Edit.cshtml";
+
+        public static class Areas
+        {
+            public static class UiFolders
+            {
+                public const string Admin = AdminViewPath;
+            }
+        }
     }
 }

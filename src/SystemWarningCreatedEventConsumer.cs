@@ -40,7 +40,7 @@ public class SystemWarningCreatedEventConsumer : IConsumer<SystemWarningCreatedE
         eventMessage.SystemWarnings.Add(new SystemWarningModel
         {
             Level = SystemWarningLevel.CopyrightRemovalKey,
-            Text = $"{PluginLog.SystemName}: {result}",
+            Text = $"{CdonDefaults.SystemName}: {result}",
             DontEncode = true,
         });
     }

@@ -13,11 +13,11 @@ public class BaseNameCompatibility : INameCompatibility
     /// </summary>
     public Dictionary<Type, string> TableNames => new()
     {
-        { typeof(CdonAccount), "Cdon_Account" },
-        { typeof(CdonArticle), "Cdon_Article" },
-        { typeof(CdonCategoryMap), "Cdon_CategoryMap" },
-        { typeof(CdonOrder), "Cdon_Order" },
-        { typeof(CdonLog), "Cdon_Log" },
+        { typeof(CdonAccount), SchemaMigration.AccountTableName },
+        { typeof(CdonArticle), SchemaMigration.ArticleTableName },
+        { typeof(CdonCategoryMap), SchemaMigration.CategoryMapTableName },
+        { typeof(CdonOrder), SchemaMigration.OrderTableName },
+        { typeof(CdonLog), SchemaMigration.LogTableName },
     };
 
     /// <summary>

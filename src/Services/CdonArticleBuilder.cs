@@ -358,9 +358,9 @@ public class CdonArticleBuilder
         if (taxCategory is null)
             return null;
 
-        var rate = mapping.FirstOrDefault(item => string.Equals(item.TaxCategory, taxCategory.Name?.Trim(), StringComparison.InvariantCultureIgnoreCase));
+        var rate = mapping.FirstOrDefault(item => string.Equals(item.VatRateAlias, taxCategory.Name?.Trim(), StringComparison.InvariantCultureIgnoreCase));
 
-        return !string.IsNullOrEmpty(rate.TaxCategory) ? rate.VatRate : null;
+        return !string.IsNullOrEmpty(rate.VatRateAlias) ? rate.Rate : null;
     }
 
     /// <summary>

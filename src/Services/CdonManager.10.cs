@@ -124,8 +124,8 @@ public partial class CdonManager
             var order = await _orderService.GetOrderByIdAsync(record.OrderId);
             if (order != null)
             {
-                await DeleteAddressAsync(order.BillingAddressId);
-                await DeleteAddressAsync(order.ShippingAddressId);
+                await RemoveAddressPersonalDataAsync(order.BillingAddressId);
+                await RemoveAddressPersonalDataAsync(order.ShippingAddressId);
             }
 
             record.PiiDeletedOnUtc = DateTime.UtcNow;

@@ -67,7 +67,7 @@ public partial class CdonManager
         var failed = response.Data.Failed ?? new List<BulkFailedItem>();
         foreach (var update in updates)
         {
-            var rejected = failed.Where(item => item.Article == update.Article.Sku).ToList();
+            var rejected = failed.Where(item => item.Sku == update.Article.Sku).ToList();
             if (update.Prices != null && !rejected.Any(item => item.Action == CdonDefaults.ActionUpdatePrice))
             {
                 update.Article.LastPrices = CdonArticleBuilder.FormatPrices(update.Prices);
@@ -109,59 +109,10 @@ public partial class CdonManager
         return (prices, stock, false);
     }
 
-    protected virtual async Task SyncAccountPriceStockAsync(
-        CdonAccount account,
-        IList<CdonArticle>? articles,
-        int maxUpdates,
-        bool force,
-        CdonRunResult result)
-    {
-        if (!account.UploadPrices && !account.UploadStock)
-            return;
-
-        articles ??= await _articleService.GetAccountArticlesAsync(account.Id,
-            start: 0, length: CdonDefaults.MaxRowsPerAdminRequest);
-
-        var remainingRate = await _cdonHttpClient.TryConsumeRateLimitBudgetAsync(
-            account, CdonArticlesRateLimitSource.PriceStock, force);
-        if (remainingRate <= 0)
-        {
-            var rateLimitMessage = await LogRateLimitAsync(account, CdonLogType.PriceStock);
-            result.Errors.Add($"{account.Name}: {rateLimitMessage}");
-            return;
-        }
-
-        var effectiveMaximum = force ? maxUpdates : Math.Min(maxUpdates, remainingRate);
-        var completeBatch = (effectiveMaximum / CdonDefaults.MaxRowsPerBulkRequest) * CdonDefaults.MaxRowsPerBulkRequest;
-        var batchTarget = Math.Max(1, completeBatch);
-        var batch = articles.Take(batchTarget).ToList();
-        var updates = batch
-            .Select(item =>
-            {
-                var prices = account.UploadPrices && item.LastPrices != item.PriceHash ? CdonArticleBuilder.BuildPrices(item) : null;
-                var stock = account.UploadStock && item.LastStock != item.Stock
-                    ? CdonArticleBuilder.BuildStockQuantity(item, account.StockFormulaSettingId)
-                    : null;
-                return new PriceStockUpdate(item, prices, stock);
-            })
-            .Where(update => update.Prices != null || update.Stock.HasValue)
-            .ToList();
-
-        result.Skipped += batch.Count - updates.Count;
-        for (var index = 0; index < updates.Count; index += CdonDefaults.MaxRowsPerBulkRequest)
-        {
-            var uploaded = await SendPriceStockBatchAsync(account, updates.Skip(index).Take(CdonDefaults.MaxRowsPerBulkRequest).ToList(), result);
-            result.Prices += uploaded.Prices;
-            result.Stock += uploaded.Stock;
-            if (uploaded.RateLimited)
-                break;
-        }
-    }
-
     public virtual async Task<CdonRunResult> SyncPriceStockAsync(int? accountId = null, bool waitForRun = false)
     {
         var result = new CdonRunResult();
-        if (!await _priceStockLock.WaitAsync(waitForRun ? CdonDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await _statusSyncLock.WaitAsync(waitForRun ? CdonDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
             return result;
@@ -182,7 +133,7 @@ public partial class CdonManager
             {
                 try
                 {
-                    await SyncAccountPriceStockAsync(account, null, Math.Max(1, settings.PriceStockPerRun), false, result);
+                    await ExportDataAsync(account, result, null, Math.Max(1, settings.PriceStockPerRun), false);
                 }
                 catch (Exception exception)
                 {
@@ -194,7 +145,7 @@ public partial class CdonManager
         }
         finally
         {
-            _priceStockLock.Release();
+            _statusSyncLock.Release();
         }
 
         return result;
@@ -217,7 +168,7 @@ public partial class CdonManager
             .ToList();
         result.Skipped = articleIds.Count - articles.Count;
 
-        if (!await _priceStockLock.WaitAsync(CdonDefaults.ManualRunWait))
+        if (!await _statusSyncLock.WaitAsync(CdonDefaults.ManualRunWait))
         {
             result.IsBusy = true;
             return result;
@@ -233,12 +184,12 @@ public partial class CdonManager
                     continue;
                 }
 
-                await SyncAccountPriceStockAsync(account, groupedArticles, groupedArticles.Count, true, result);
+                await ExportDataAsync(account, result, groupedArticles, groupedArticles.Count, true);
             }
         }
         finally
         {
-            _priceStockLock.Release();
+            _statusSyncLock.Release();
         }
 
         return result;

@@ -55,7 +55,7 @@ public partial class CdonManager
         var unitPrice = Math.Round(orderPrice.Amount / quantity, 2);
         var unitPriceExclTax = Math.Round((orderPrice.Amount - orderPrice.VatAmount) / quantity, 2);
 
-        var (product, combination) = await FindOrderProductAsync(account, apiOrder, await ConvertMarketPriceAsync(unitPrice));
+        var (product, combination) = await ResolveOrderProductAsync(apiOrder, account, await ConvertMarketPriceAsync(unitPrice));
 
         if (product == null)
             return await SaveOrderRecordAsync(account, record, apiOrder, CdonOrderImportStatus.NoProductOnStore, 0, CdonShipmentStatus.WaitingForShipment,

@@ -3,10 +3,6 @@ using System.IO.Compression;
 using FluentMigrator.Runner;
 using MelveVo.Plugin.Marketplace.Cdon.Api;
 using MelveVo.Plugin.Marketplace.Cdon.Domain;
-using MelveVo.Plugin.Marketplace.Cdon.Domain.Inventory;
-using MelveVo.Plugin.Marketplace.Cdon.Domain.Products;
-using MelveVo.Plugin.Marketplace.Cdon.Mapping.Builders.Inventory;
-using MelveVo.Plugin.Marketplace.Cdon.Mapping.Builders.Products;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core;
@@ -191,10 +187,9 @@ public partial class CdonManager
                     type: CdonLogType.Unknown,
                     level: CdonLogLevel.Information,
                     message: $"Unknown CDON SKU '{articleSku}' was mapped as product '{name}'.",
-                    customerId: null,
                     orderId: 0,
                     productId: unknownProduct.Id,
-                    reference: articleSku
+                    sku: articleSku
                 );
 
                 return (unknownProduct, null);

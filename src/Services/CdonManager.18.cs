@@ -1,5 +1,4 @@
 using MelveVo.Plugin.Marketplace.Cdon.Api;
-using MelveVo.Plugin.Marketplace.Cdon.Constants;
 using MelveVo.Plugin.Marketplace.Cdon.Domain;
 using Nop.Core;
 using Nop.Services.Catalog;
@@ -65,7 +64,7 @@ public partial class CdonManager
                     article.LastReasons = SerializeReasons(failedItem.Errors);
                     await _articleService.UpdateArticleAsync(article);
                     await _logService.LogAsync(account, CdonLogType.Article, CdonLogLevel.Error,
-                        $"Article {article.Sku}{CdonDefaults.MessageSeparator}{details2}", details, articleId: article.ProductId, sku: article.Sku);
+                        $"Article {article.Sku}{CdonDefaults.MessageSeparator}{details2}", details, productId: article.ProductId, sku: article.Sku);
                     continue;
                 }
 
@@ -82,7 +81,7 @@ public partial class CdonManager
                 result.Succeeded++;
                 await _logService.LogAsync(account, CdonLogType.Article, CdonLogLevel.Success,
                     $"Article {article.Sku} removed{(notFound ? CdonDefaults.AlreadyNotFoundText : string.Empty)}",
-                    details, articleId: article.ProductId, sku: article.Sku);
+                    details, productId: article.ProductId, sku: article.Sku);
             }
         }
 

@@ -39,7 +39,7 @@ public partial class CdonManager
             }
             catch (NopException ex)
             {
-                payloadError = ex.Message + c.a("", 61956);
+                payloadError = ex.Message + StringTable.Get("", 61956);
             }
         }
 
@@ -56,22 +56,10 @@ public partial class CdonManager
             if (!batch.Any())
                 return;
 
-            await FlushBatchAsync(account, batch, result);
-
-            foreach (var item in batch)
-            {
-                if (item.Prices != null)
-                {
-                    item.Article.LastPrices = CdonArticleBuilder.FormatPrices(item.Prices);
-                    prices++;
-                }
-
-                if (item.Stock.HasValue)
-                {
-                    item.Article.LastStock = item.Stock;
-                    stock++;
-                }
-            }
+            var sent = await SendPriceStockBatchAsync(account, batch, result);
+            prices += sent.Prices;
+            stock += sent.Stock;
+            stop = sent.RateLimited;
 
             batch.Clear();
             actions = 0;
@@ -112,10 +100,10 @@ public partial class CdonManager
                         prices2 = price;
 
                         //in case the payload failed because of missing mandatory data, stop the whole run
-                        if (prices2 == null && priceError?.StartsWith(c.a("", 61961), StringComparison.InvariantCultureIgnoreCase) == true)
-                            payloadError = priceError + c.a("", 57523);
+                        if (prices2 == null && priceError?.StartsWith(StringTable.Get("", 61961), StringComparison.InvariantCultureIgnoreCase) == true)
+                            payloadError = priceError + StringTable.Get("", 57523);
                         else if (prices2 == null)
-                            toRetry.Add(article.Sku + c.a("", 63488) + priceError);
+                            toRetry.Add(article.Sku + StringTable.Get("", 63488) + priceError);
                     }
 
                     int? priceStock = null;
@@ -153,7 +141,7 @@ public partial class CdonManager
                 {
                     result.Failed++;
                     await _logService.LogAsync(account, CdonLogType.PriceStock, CdonLogLevel.Error,
-                        c.a("", 59252) + article.Sku + c.a("", 61400) + exception.Message,
+                        StringTable.Get("", 59252) + article.Sku + StringTable.Get("", 61400) + exception.Message,
                         exception.ToString(), 0, article.ProductId, article.Sku);
                 }
             }
@@ -171,10 +159,10 @@ public partial class CdonManager
 
         if (toRetry.Any())
             await _logService.LogAsync(account, CdonLogType.PriceStock, CdonLogLevel.Warning,
-                toRetry.Count + c.a("", 62478), string.Join(Environment.NewLine, toRetry.Take(500)));
+                toRetry.Count + StringTable.Get("", 62478), string.Join(Environment.NewLine, toRetry.Take(500)));
 
         if (prices > 0 || stock > 0)
             await _logService.LogAsync(account, CdonLogType.PriceStock, CdonLogLevel.Success,
-                string.Format(CultureInfo.InvariantCulture, c.a("", 59368), prices, stock));
+                string.Format(CultureInfo.InvariantCulture, StringTable.Get("", 59368), prices, stock));
     }
 }

@@ -29,7 +29,7 @@ namespace MelveVo.Plugin.Marketplace.Cdon.Services
 
             var store = await _storeService.GetStoreByIdAsync(account.StoreId);
             
-            if (store?.Url?.StartsWith("http://", StringComparison.InvariantCultureIgnoreCase) != true && _warnedAboutInsecureUrlAccounts.Add(account.Id))
+            if (store?.Url?.StartsWith("http://", StringComparison.InvariantCultureIgnoreCase) == true && _warnedAboutInsecureUrlAccounts.Add(account.Id))
                 await _logService.LogAsync(account, CdonLogType.Article, CdonLogLevel.Warning,
                     $"Store URL '{store?.Url}' is insecure (http). CDON may reject images and webservice callbacks.");
             

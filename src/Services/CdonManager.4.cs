@@ -70,7 +70,7 @@ namespace MelveVo.Plugin.Marketplace.Cdon.Services
         {
             var result = new CdonRunResult();
 
-            if (!await a.WaitAsync(waitForRun ? CdonDefaults.ManualRunWait : TimeSpan.Zero))
+            if (!await _articleSyncLock.WaitAsync(waitForRun ? CdonDefaults.ManualRunWait : TimeSpan.Zero))
             {
                 result.IsBusy = true;
                 return result;
@@ -102,11 +102,11 @@ namespace MelveVo.Plugin.Marketplace.Cdon.Services
                         // 2) Changed rows: light updates, kept out of the same requests
                         // 3) Submitted rows older than a cooldown: Cdon status check, bounded per run
                         var articles = await _articleService.GetArticlesToUploadAsync(cdonAccount.Id, DateTime.UtcNow, runTimeLimit);
-                        if (await UploadArticleRowsAsync(cdonAccount, articles, true, result))
+                        if (await CreateArticleBatchAsync(articles, cdonAccount, result, true))
                             continue;
 
                         if (articles.Count < runTimeLimit &&
-                            await UploadArticleRowsAsync(cdonAccount, await _articleService.GetChangedArticlesAsync(cdonAccount.Id, runTimeLimit - articles.Count), false, result))
+                            await CreateArticleBatchAsync(await _articleService.GetChangedArticlesAsync(cdonAccount.Id, runTimeLimit - articles.Count), cdonAccount, result, false))
                         {
                             continue;
                         }
@@ -131,7 +131,7 @@ namespace MelveVo.Plugin.Marketplace.Cdon.Services
             }
             finally
             {
-                a.Release();
+                _articleSyncLock.Release();
             }
 
             return result;
@@ -204,7 +204,7 @@ namespace MelveVo.Plugin.Marketplace.Cdon.Services
                 return result;
             }
 
-            if (!await a.WaitAsync(CdonDefaults.ManualRunWait))
+            if (!await _articleSyncLock.WaitAsync(CdonDefaults.ManualRunWait))
             {
                 result.IsBusy = true;
                 return result;
@@ -216,7 +216,7 @@ namespace MelveVo.Plugin.Marketplace.Cdon.Services
                 {
                     try
                     {
-                        await UploadArticleRowsAsync(cdonAccount, rows, true, result);
+                        await CreateArticleBatchAsync(rows, cdonAccount, result, true);
                     }
                     catch (Exception exc)
                     {
@@ -228,7 +228,7 @@ namespace MelveVo.Plugin.Marketplace.Cdon.Services
             }
             finally
             {
-                a.Release();
+                _articleSyncLock.Release();
             }
 
             return result;
@@ -321,7 +321,7 @@ namespace MelveVo.Plugin.Marketplace.Cdon.Services
                 var submittedArticles = accountArticles.Where(article => !string.IsNullOrEmpty(article.ArticleId)).ToList();
                 result.Processed += submittedArticles.Count;
 
-                await RemoveArticleRowsAsync(cdonAccount, submittedArticles, result);
+                await TryRemoveArticlesAsync(cdonAccount, submittedArticles, result);
             }
 
             return result;

@@ -173,7 +173,7 @@ public partial class CdonManager
         if (!string.IsNullOrEmpty(licenseError))
             return (0, 0, 0, licenseError);
 
-        if (!await Sync.WaitAsync(CdonDefaults.ManualRunWait))
+        if (!await _articleSyncLock.WaitAsync(CdonDefaults.ManualRunWait))
             return (0, 0, 0, "A sync is running in the background. Try again in a moment.");
 
         var linked = 0;
@@ -234,7 +234,7 @@ public partial class CdonManager
                         continue;
                     }
 
-                    var (product, combination) = await FindArticleProductAsync(account, cdonArticle);
+                    var (product, combination) = await FindProductBySkuOrGtinRefAsync(account, cdonArticle);
                     if (product == null)
                     {
                         unknown++;
@@ -298,7 +298,7 @@ public partial class CdonManager
         }
         finally
         {
-            Sync.Release();
+            _articleSyncLock.Release();
         }
 
         await _logService.LogAsync(account, CdonLogType.Article,

@@ -87,12 +87,12 @@ public partial class CdonManager
             }
 
             //create the order from data embedded in the list response
-            record = await CreateOrderAsync(account, apiOrder, record);
+            record = await ImportCdonOrderAsync(account, record, apiOrder);
             if (record.ImportStatus == CdonOrderImportStatus.Skipped)
             {
                 await _logService.LogAsync(account, CdonLogType.OrderImport, CdonLogLevel.Warning,
                     $"CDON order {record.CdonOrderId} could not be imported: {record.LastError}",
-                    relatedOrderId: record.CdonOrderId);
+                    cdonOrderId: record.CdonOrderId);
 
                 result.Skipped++;
                 return false;
@@ -115,7 +115,7 @@ public partial class CdonManager
 
                 await _logService.LogAsync(account, CdonLogType.OrderImport, CdonLogLevel.Error,
                     $"CDON order {cdonOrderId} failed: {exception.Message}", exception.ToString(),
-                    current.OrderId, relatedOrderId: cdonOrderId);
+                    current.OrderId, cdonOrderId: cdonOrderId);
 
                 return true;
             }
@@ -125,7 +125,7 @@ public partial class CdonManager
 
             await _logService.LogAsync(account, CdonLogType.OrderImport, CdonLogLevel.Error,
                 $"CDON order {cdonOrderId} could not be imported: {exception.Message}", exception.ToString(),
-                relatedOrderId: cdonOrderId);
+                cdonOrderId: cdonOrderId);
 
             return true;
         }
@@ -198,7 +198,7 @@ public partial class CdonManager
             foreach (var record in await _cdonOrderService.GetOrdersToAcceptAsync(account.Id,
                          Math.Max(1, settings.MaxAttempts), CdonDefaults.OrdersPageSize))
             {
-                var (_, rateLimited) = await AcceptOrderOnCdonAsync(account, record);
+                var (_, rateLimited) = await AcceptOrderAsync(account, record);
 
                 if (rateLimited)
                     return;
@@ -227,7 +227,7 @@ public partial class CdonManager
     {
         var result = new CdonRunResult();
 
-        if (!await c.WaitAsync(waitForRun ? CdonDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await _orderSyncLock.WaitAsync(waitForRun ? CdonDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
 
@@ -261,7 +261,7 @@ public partial class CdonManager
         }
         finally
         {
-            c.Release();
+            _orderSyncLock.Release();
         }
 
         return result;
@@ -325,7 +325,7 @@ public partial class CdonManager
             result.Processed++;
             record.AcceptAttempts = 0;
 
-            var (error, rateLimited) = await AcceptOrderOnCdonAsync(account, record);
+            var (error, rateLimited) = await AcceptOrderAsync(account, record);
 
             if (string.IsNullOrEmpty(error))
             {

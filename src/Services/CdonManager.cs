@@ -1,9 +1,6 @@
 using MelveVo.Plugin.Marketplace.Cdon.Api;
-using MelveVo.Plugin.Marketplace.Cdon.Core;
 using MelveVo.Plugin.Marketplace.Cdon.Domain;
-using MelveVo.Plugin.Marketplace.Cdon.Enums;
 using MelveVo.Plugin.Marketplace.Cdon.Logger;
-using MelveVo.Plugin.Marketplace.Cdon.Models;
 using Nop.Core;
 using Nop.Core.Caching;
 using Nop.Core.Domain.Catalog;
@@ -47,7 +44,7 @@ namespace MelveVo.Plugin.Marketplace.Cdon.Services
         protected readonly AddressSettings _addressSettings;
         protected readonly CurrencySettings _currencySettings;
         protected readonly CustomerSettings _customerSettings;
-        protected readonly FNSLogger _fnsLogger;
+        protected readonly ZENDATRALogger _zendatraLogger;
         protected readonly IAddressService _addressService;
         protected readonly ICountryService _countryService;
         protected readonly ICurrencyService _currencyService;
@@ -160,7 +157,7 @@ namespace MelveVo.Plugin.Marketplace.Cdon.Services
             {
                 var other = await _articleService.GetArticleBySkuAsync(account.Id, sku);
                 if (other != null)
-                    return (null, $"CDON SKU {sku} is already used by article #{DescribeArticle(other)}");
+                    return (null, $"CDON SKU {sku} is already used by article #{GetArticleDescription(other)}");
 
                 article = new CdonArticle
                 {
@@ -184,7 +181,7 @@ namespace MelveVo.Plugin.Marketplace.Cdon.Services
             {
                 var other = await _articleService.GetArticleBySkuAsync(account.Id, sku);
                 if (other != null && other.Id != article.Id)
-                    return (null, $"CDON SKU {sku} is already used by article #{DescribeArticle(other)}");
+                    return (null, $"CDON SKU {sku} is already used by article #{GetArticleDescription(other)}");
 
                 article.Sku = sku;
                 updated = true;
@@ -295,7 +292,7 @@ namespace MelveVo.Plugin.Marketplace.Cdon.Services
                 errors.Any() ? string.Join(Environment.NewLine, errors) : null);
         }
 
-        protected virtual async Task FailArticleAsync(CdonAccount account, CdonArticle article, string error, string reasons, string details)
+        protected virtual async Task FailArticleAsync(CdonAccount account, CdonArticle article, string error, string reasons = null, string exception = null)
         {
             var maxAttempts = Math.Max(1, (await LoadSettingsAsync()).MaxAttempts);
             article.Attempts++;
@@ -316,7 +313,7 @@ namespace MelveVo.Plugin.Marketplace.Cdon.Services
             await _articleService.UpdateArticleAsync(article);
 
             await _logService.LogAsync(account, CdonLogType.Sync, CdonLogLevel.Error,
-                $"{article.Sku} failed on attempt {article.Attempts}/{maxAttempts}: {error}", details,
+                $"{article.Sku} failed on attempt {article.Attempts}/{maxAttempts}: {error}", exception,
                 productId: article.ProductId, sku: article.Sku);
         }
 

@@ -68,7 +68,7 @@ public class CdonCategoryPanelViewComponent : NopViewComponent
         if (!widgetZone.Equals(AdminWidgetZones.CategoryDetailsBlock) || additionalData is not CategoryModel { Id: not 0 } categoryModel)
             return Content(string.Empty);
 
-        if (!await _permissionService.AuthorizeAsync(AbcCatalogPermissionProvider.ManageProduct))
+        if (!await _permissionService.AuthorizeAsync(CdonPermissionProvider.ManageCdon))
             return Content(string.Empty);
 
         var category = await _categoryService.GetCategoryByIdAsync(categoryModel.Id);

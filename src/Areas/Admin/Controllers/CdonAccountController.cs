@@ -208,7 +208,7 @@ public class CdonAccountController : BaseAdminController
         var model = new AccountSearchModel();
         model.SetGridPageSize();
 
-        return View(Defaults.AccountListView, model);
+        return View(CdonDefaults.AccountListView, model);
     }
 
     [HttpPost]
@@ -226,7 +226,7 @@ public class CdonAccountController : BaseAdminController
             foreach (var item in accountCounts)
             {
                 var status = await _localizationService.GetLocalizedEnumAsync(item.Status);
-                articleCounts.Add(string.Format(Defaults.CountLabelFormat, status, item.Count));
+                articleCounts.Add(string.Format(CdonDefaults.CountLabelFormat, status, item.Count));
             }
 
             return new AccountModel
@@ -238,7 +238,7 @@ public class CdonAccountController : BaseAdminController
                 Markets = CdonAccountService.GetMarketCodes(account),
                 UseSandbox = account.UseSandbox,
                 ArticleMode = await _localizationService.GetLocalizedEnumAsync(account.ArticleMode),
-                ArticleCounts = string.Join(Defaults.CountSeparator, articleCounts),
+                ArticleCounts = string.Join(CdonDefaults.CountSeparator, articleCounts),
                 ImportOrders = account.ImportOrders,
                 LastOrdersSync = account.LastOrdersSyncUtc.HasValue
                     ? await _dateTimeHelper.ConvertToUserTimeAsync(account.LastOrdersSyncUtc.Value, DateTimeKind.Utc)
@@ -276,7 +276,7 @@ public class CdonAccountController : BaseAdminController
             WaitForTrackingNumber = true
         });
 
-        return View(Defaults.AccountView, model);
+        return View(CdonDefaults.AccountView, model);
     }
 
     [HttpPost, ParameterBasedOnFormName("save-continue", "continueEditing")]
@@ -291,7 +291,7 @@ public class CdonAccountController : BaseAdminController
         {
             await PrepareListsAsync(model);
 
-            return View(Defaults.AccountView, model);
+            return View(CdonDefaults.AccountView, model);
         }
 
         var createdOnUtc = DateTime.UtcNow;
@@ -324,7 +324,7 @@ public class CdonAccountController : BaseAdminController
 
         var model = await PrepareModelAsync(account);
 
-        return View(Defaults.AccountView, model);
+        return View(CdonDefaults.AccountView, model);
     }
 
     [HttpPost, ParameterBasedOnFormName("save-continue", "continueEditing")]
@@ -349,7 +349,7 @@ public class CdonAccountController : BaseAdminController
                 : null;
             await PrepareListsAsync(model);
 
-            return View(Defaults.AccountView, model);
+            return View(CdonDefaults.AccountView, model);
         }
 
         var markets = $"{account.UseSandbox}:{account.MerchantId}:{CdonAccountService.GetMarkets(account).FirstOrDefault()?.Code}";

@@ -1,0 +1,14 @@
+// Stand-in for nopCommerce's Nop.Core base types (nopCommerce is not available here).
+namespace Nop.Core;
+
+public abstract class BaseEntity
+{
+    public int Id { get; set; }
+}
+
+public class NopException : Exception
+{
+    public NopException() { }
+    public NopException(string message) : base(message) { }
+    public NopException(string message, Exception inner) : base(message, inner) { }
+}
