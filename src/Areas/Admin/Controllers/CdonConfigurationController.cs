@@ -124,7 +124,7 @@ public class CdonConfigurationController : BaseAdminController
         model.ScheduleTasks.Clear();
         foreach (var (runButtonName, (systemName, _, seconds)) in Tasks)
         {
-            var task = await _scheduleTaskService.GetTaskByTypeAsync(systemName);
+            var task = await _scheduleTaskService.GetTaskByTypeAsync(CdonPlugin.GetTaskType(systemName));
             model.ScheduleTasks.Add(new ScheduleTaskInfoModel
             {
                 Name = task?.Name ?? systemName,
