@@ -265,8 +265,8 @@ namespace MelveVo.Plugin.Marketplace.Cdon
 
         public static string[] OpenStates { get; } = new[]
         {
-            StringTable.Get($"", 62235),
-            StringTable.Get($"", 61904)
+            OrderStateCreated,
+            OrderStateAccepted
         };
 
         public static string AlreadyAcceptedText => StringTable.Get($"", 60082);
