@@ -29,7 +29,8 @@ public static class SampleData
     {
         var now = DateTime.UtcNow;
         await AddAsync(services, new Store { Name = "Example store", Url = storeUrl, DisplayOrder = 1 });
-        await AddAsync(services, new Language { Name = "English", LanguageCulture = "en-US", Published = true, DisplayOrder = 1 });
+        var language = await AddAsync(services, new Language { Name = "English", LanguageCulture = "en-US", Published = true, DisplayOrder = 1 });
+        await AddAsync(services, new LocaleStringResource { LanguageId = language.Id, ResourceName = "Admin.Common.All", ResourceValue = "All" });
 
         var primary = await AddAsync(services, new Currency { Name = "Euro", CurrencyCode = "EUR", Rate = 1, Published = true, DisplayOrder = 1 });
         var order = 2;
@@ -97,7 +98,7 @@ public static class SampleData
         var account = await AddAsync(services, new CdonAccount
         {
             Name = "Example CDON account", Active = true, StoreId = 1, MerchantId = "example-merchant", ApiToken = "example-token", UseSandbox = true,
-            SellInSweden = true, ShippingTimeMin = CdonDefaults.DefaultShippingTimeMin, ShippingTimeMax = CdonDefaults.DefaultShippingTimeMax,
+            ArticleMode = ArticleMode.Manual, SellInSweden = true, ShippingTimeMin = CdonDefaults.DefaultShippingTimeMin, ShippingTimeMax = CdonDefaults.DefaultShippingTimeMax,
             ShippedFrom = CdonDefaults.ShippedFromEu, UploadPrices = true, UploadStock = true, MaxStock = CdonDefaults.MaxStock,
             ImportOrders = true, AcceptOrders = true, CancelOnCdon = true, UploadShipments = true, CreatedOnUtc = now, UpdatedOnUtc = now
         });
