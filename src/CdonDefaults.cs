@@ -76,7 +76,7 @@ namespace MelveVo.Plugin.Marketplace.Cdon
 
         public static int CategoryTreeCacheTime => 1440;
 
-        public static CacheKey CategoryTreeCacheKey => new CacheKey(StringTable.Get($"", 63399));
+        public static CacheKey CategoryTreeCacheKey => new CacheKey(StringTable.Get($"", 63399), CacheKeyPrefix);
 
         public static string CacheKeyPrefix => StringTable.Get($"", 58234);
 

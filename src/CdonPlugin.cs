@@ -7,6 +7,7 @@ using Nop.Services.Configuration;
 using Nop.Services.Localization;
 using Nop.Services.Plugins;
 using Nop.Services.ScheduleTasks;
+using Nop.Services.Stores;
 using Nop.Web.Framework.Infrastructure;
 
 namespace MelveVo.Plugin.Marketplace.Cdon;
@@ -21,6 +22,7 @@ public class CdonPlugin : BasePlugin, IWidgetPlugin
     protected readonly ILocalizationService _localizationService;
     protected readonly IScheduleTaskService _scheduleTaskService;
     protected readonly ISettingService _settingService;
+    protected readonly IStoreService _storeService;
     protected readonly LinkGenerator _linkGenerator;
 
     private const string A = "Admin.MelveVo.Plugin.Marketplace.Cdon.", F = "MelveVo.Plugin.Marketplace.Cdon.Fields.", P = "Plugins.MelveVo.Cdon.",
@@ -33,11 +35,13 @@ public class CdonPlugin : BasePlugin, IWidgetPlugin
     public CdonPlugin(ILocalizationService localizationService,
         IScheduleTaskService scheduleTaskService,
         ISettingService settingService,
+        IStoreService storeService,
         LinkGenerator linkGenerator = null)
     {
         _localizationService = localizationService;
         _scheduleTaskService = scheduleTaskService;
         _settingService = settingService;
+        _storeService = storeService;
         _linkGenerator = linkGenerator;
     }
 
@@ -390,7 +394,8 @@ public class CdonPlugin : BasePlugin, IWidgetPlugin
             PiiRetentionDays = 90,
             MaxAttempts = 5,
             ArticlesPerRun = 1000,
-            PriceStockPerRun = 5000
+            PriceStockPerRun = 5000,
+            StoreUrl = (await _storeService.GetAllStoresAsync()).FirstOrDefault()?.Url
         });
 
         await _localizationService.AddOrUpdateLocaleResourceAsync(GetResources());

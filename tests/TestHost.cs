@@ -5,6 +5,10 @@ using Nop.Core;
 using Nop.Core.Infrastructure;
 using Nop.Data;
 using Nop.Data.Migrations;
+using Xunit;
+
+//the plug-in's run locks are process-wide, so test classes must not run jobs at the same time
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MelveVo.Plugin.Marketplace.Cdon.Tests;
 

@@ -32,7 +32,7 @@ public static class SampleData
         var language = await AddAsync(services, new Language { Name = "English", LanguageCulture = "en-US", Published = true, DisplayOrder = 1 });
         await AddAsync(services, new LocaleStringResource { LanguageId = language.Id, ResourceName = "Admin.Common.All", ResourceValue = "All" });
 
-        var primary = await AddAsync(services, new Currency { Name = "Euro", CurrencyCode = "EUR", Rate = 1, Published = true, DisplayOrder = 1 });
+        var primary = await AddAsync(services, new Currency { Name = "US Dollar", CurrencyCode = "USD", Rate = 1, Published = true, DisplayOrder = 1 });
         var order = 2;
         foreach (var market in CdonDefaults.Markets)
         {
@@ -109,7 +109,7 @@ public static class SampleData
             {
                 OrderGuid = Guid.NewGuid(), CustomOrderNumber = $"CDON-{number}", StoreId = 1, CustomerId = 1, OrderStatus = OrderStatus.Processing,
                 ShippingStatus = ShippingStatus.NotYetShipped, CustomerCurrencyCode = market.CurrencyCode, CurrencyRate = 1, OrderTotal = product.Price,
-                OrderSubtotalInclTax = product.Price, ShippingMethod = "CDON delivery", CreatedOnUtc = now
+                OrderSubtotalInclTax = product.Price, ShippingMethod = $"{CdonDefaults.ShippingMethodPrefix} {market.Code}", CreatedOnUtc = now
             });
             var item = await AddAsync(services, new OrderItem { OrderItemGuid = Guid.NewGuid(), OrderId = order.Id, ProductId = product.Id, Quantity = 1, PriceInclTax = product.Price, UnitPriceInclTax = product.Price });
             await AddAsync(services, new CdonOrder
