@@ -1,4 +1,5 @@
 using FluentValidation;
+using MelveVo.Plugin.Marketplace.Cdon.Api;
 using MelveVo.Plugin.Marketplace.Cdon.Areas.Admin.Components;
 using MelveVo.Plugin.Marketplace.Cdon.Areas.Admin.Controllers;
 using MelveVo.Plugin.Marketplace.Cdon.Areas.Admin.Models;
@@ -14,6 +15,7 @@ using Nop.Core.Domain.Orders;
 using Nop.Data;
 using Nop.Services.Configuration;
 using Nop.Services.Messages;
+using Nop.Web.Areas.Admin.Factories;
 using Nop.Web.Areas.Admin.Models.Catalog;
 using Nop.Web.Areas.Admin.Models.Orders;
 using Nop.Web.Framework.Infrastructure;
@@ -422,13 +424,30 @@ public class AdminControllerTests(CdonJobsFixture fixture) : IClassFixture<CdonJ
     }
 
     [Fact]
-    public async Task ClearCache_Notifies()
+    public async Task ClearCache_MakesTheCategoryTreeBeReadFromCdonAgain()
     {
-        Notifications();
+        var account = await AccountAsync();
+        async Task<int> FoundAsync() => ((IEnumerable<object>)Value(await New<CdonCategoryMapController>().SearchCategories(account.Id, "puzzles"), "categories")).Count();
+        Assert.Equal(0, await FoundAsync());
+        fixture.Data.Categories.Add(new CdonCategory { Id = 31, Name = "Puzzles", Path = "3.31", SearchFriendlyName = "puzzles" });
+        try
+        {
+            Assert.Equal(0, await FoundAsync());
+            RedirectsTo(await New<CdonConfigurationController>().ClearCache(), "Configure");
+            Assert.Equal(1, await FoundAsync());
+        }
+        finally
+        {
+            fixture.Data.Categories.RemoveAll(category => category.Id == 31);
+        }
+    }
 
-        RedirectsTo(await New<CdonConfigurationController>().ClearCache(), "Configure");
+    [Fact]
+    public async Task Dashboard_ShowsTheLicenceWarning()
+    {
+        var warning = Assert.Single(await Host.Get<ICommonModelFactory>().PrepareSystemWarningModelsAsync());
 
-        Assert.Equal(NotifyType.Success, Notifications().Single().Type);
+        Assert.Contains(await LicenceMessageAsync(), warning.Text);
     }
 
     [Theory]

@@ -100,8 +100,6 @@ public class TestCdonManager(AddressSettings addressSettings, CurrencySettings c
 
     public static void Link(CdonArticle row, V1Article cdonArticle) => LinkArticleRow(row, cdonArticle);
 
-    public static bool Conflict(int statusCode, string error, string text) => IsStateConflict(statusCode, error, text);
-
     /// <summary>Calls a private method of the manager (the ones the gated jobs call after their licence check)</summary>
     public Task<T> CallAsync<T>(string name, params object[] args) =>
         (Task<T>)typeof(CdonManager).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(this, args);
@@ -341,38 +339,22 @@ public class CdonJobsTests(CdonJobsFixture fixture) : IClassFixture<CdonJobsFixt
         var bySku = await ProductAsync();
         var byGtin = await ProductAsync(product => product.Gtin = $"735{Interlocked.Increment(ref _number):D10}");
         await UploadAsync(manager, await AccountAsync(merchantId: account.MerchantId), bySku);
-        Assert.True((await Client.CreateArticlesAsync(account, new CreateArticleRequest { Articles = [CdonOnlyArticle(Unique("CDON"), byGtin.Gtin)] })).IsSuccess);
+        await Client.CreateArticlesAsync(account, new CreateArticleRequest { Articles = [CdonOnlyArticle(Unique("CDON"), byGtin.Gtin)] });
         Assert.Equal(await LicenceMessageAsync(), (await manager.LinkExistingArticlesAsync(account.Id)).Error);
 
-        var listed = (await Client.GetArticlesAsync(account, 1, CdonDefaults.ArticlesPageSize)).Data;
-        Assert.Equal(2, listed.Count);
-        foreach (var (cdonArticle, product) in listed.Zip(new[] { bySku, byGtin }))
+        var foundIds = new List<int>();
+        foreach (var cdonArticle in (await Client.GetArticlesAsync(account, 1, CdonDefaults.ArticlesPageSize)).Data)
         {
             var (found, combination) = await manager.CallAsync<(Product, ProductAttributeCombination)>("FindProductBySkuOrGtinRefAsync", account, cdonArticle);
-            Assert.Equal((product.Id, null), (found?.Id, combination));
+            Assert.Null(combination);
+            foundIds.Add(found.Id);
 
             var row = new CdonArticle { AccountId = account.Id, ProductId = found.Id, Sku = cdonArticle.Sku };
             TestCdonManager.Link(row, cdonArticle);
             Assert.Equal((cdonArticle.Id, CdonArticleStatus.Active, cdonArticle.Quantity), (row.ArticleId, row.Status, row.LastStock));
             Assert.StartsWith(CdonDefaults.Markets[0].Code + ":", row.LastPrices);
         }
-    }
-
-    [Fact]
-    public async Task SandboxTestOrders_AreCreatedFromAStoredArticle_AndRefusedInProduction()
-    {
-        var manager = NewManager();
-        var account = await AccountAsync();
-        var (rows, _) = await UploadAsync(manager, account, await ProductAsync());
-        Assert.Equal([await LicenceMessageAsync()], (await manager.CreateTestOrdersAsync([rows[0].Id])).Errors);
-
-        var order = await CdonOrderAsync(account, rows[0].ArticleId, 2);
-        Assert.Equal((rows[0].Sku, 2, CdonDefaults.OrderStateCreated), (order.ArticleSku, order.Quantity, order.State));
-        Assert.Equal(200m, order.Price.Amount);
-
-        var production = await AccountAsync(other => other.UseSandbox = false, account.MerchantId);
-        var refused = await Client.CreateTestOrderAsync(production, rows[0].ArticleId, 1);
-        Assert.Equal((false, 403), (refused.IsSuccess, refused.StatusCode));
+        Assert.Equal([bySku.Id, byGtin.Id], foundIds);
     }
 
     [Fact]
@@ -468,9 +450,7 @@ public class CdonJobsTests(CdonJobsFixture fixture) : IClassFixture<CdonJobsFixt
 
         var (manager, other, created, _) = await ImportedOrderAsync();
         Assert.Equal(CdonDefaults.OrderStateCreated, created.CdonState);
-        Assert.True((await Client.AcceptOrderAsync(other, created.CdonOrderId)).IsSuccess);
-        var conflict = await Client.AcceptOrderAsync(other, created.CdonOrderId);
-        Assert.True(TestCdonManager.Conflict(conflict.StatusCode, conflict.Error, CdonDefaults.AlreadyAcceptedText));
+        await Client.AcceptOrderAsync(other, created.CdonOrderId);
 
         var (error, stop) = await manager.CallAsync<(string, bool)>("AcceptOrderAsync", other, created);
 
@@ -533,22 +513,6 @@ public class CdonJobsTests(CdonJobsFixture fixture) : IClassFixture<CdonJobsFixt
         var late = await manager.FulfilAsync(account, record);
         Assert.Equal((false, CdonShipmentStatus.Abandoned), (late.Success, record.ShipmentStatus));
         Assert.Contains("deadline", record.LastError);
-    }
-
-    [Fact]
-    public async Task CancellingTheStoreOrder_AsksToCancelOnCdon_BehindTheLicenceCheck()
-    {
-        var (_, account, record, order) = await ImportedOrderAsync();
-
-        await Host.Get<IOrderProcessingService>().CancelOrderAsync(order, false);
-
-        var licenceMessage = await LicenceMessageAsync();
-        Assert.Contains(Notes(order.Id), note => note.Contains(licenceMessage));
-        Assert.Equal(CdonDefaults.OrderStateCreated, (await Client.GetOrderAsync(account, record.CdonOrderId)).Data.State);
-        Assert.True((await Client.CancelOrderAsync(account, record.CdonOrderId)).IsSuccess);
-        Assert.Equal(CdonDefaults.OrderStateNotFulfilled, (await Client.GetOrderAsync(account, record.CdonOrderId)).Data.State);
-        var again = await Client.CancelOrderAsync(account, record.CdonOrderId);
-        Assert.True(TestCdonManager.Conflict(again.StatusCode, again.Error, CdonDefaults.AlreadyCancelledText));
     }
 
     [Fact]

@@ -1,21 +1,27 @@
+using LinqToDB.Data;
+using MelveVo.Plugin.Marketplace.Cdon.Data;
 using MelveVo.Plugin.Marketplace.Cdon.Domain;
 using MelveVo.Plugin.Marketplace.Cdon.Services;
 using MelveVo.Plugin.Marketplace.Cdon.Services.Tasks;
+using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Logging;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.ScheduleTasks;
 using Nop.Core.Domain.Shipping;
+using Nop.Core.Infrastructure;
 using Nop.Data;
 using Nop.Services.Configuration;
 using Nop.Services.Localization;
 using Nop.Services.Orders;
 using Nop.Services.ScheduleTasks;
+using Nop.Web.Framework.Menu;
 using Xunit;
 
 namespace MelveVo.Plugin.Marketplace.Cdon.Tests;
 
 /// <summary>
-/// The plug-in's start: install, uninstall, the schedule tasks (which run into the refused licence, as in the example host) and the event consumers
+/// The plug-in's start: install, uninstall, the schedule tasks (which run into the refused licence, as in the example host), the event consumers and the PII clean-up
 /// </summary>
 public class PluginStartTests(TestHost host) : IClassFixture<TestHost>
 {
@@ -40,19 +46,19 @@ public class PluginStartTests(TestHost host) : IClassFixture<TestHost>
         return host.Get<IRepository<Log>>().Table.Where(log => log.Id > lastLogId).ToList();
     }
 
-    private async Task<(Order Order, CdonOrder Record)> ImportedOrderAsync(Action<CdonAccount> setAccount)
+    private async Task<(Order Order, CdonOrder Record)> ImportedOrderAsync(Action<CdonAccount> setAccount, int billingAddressId = 0, int importedDaysAgo = 0)
     {
         var account = new CdonAccount { Name = "A", Active = true, MerchantId = "m", ApiToken = "t", SellInSweden = true, CreatedOnUtc = Now, UpdatedOnUtc = Now };
         setAccount(account);
         await host.InsertAsync(account);
         var order = (await host.InsertAsync(new Order
         {
-            OrderGuid = Guid.NewGuid(), CustomOrderNumber = "1", OrderStatus = OrderStatus.Processing, ShippingStatus = ShippingStatus.NotYetShipped, CreatedOnUtc = Now
+            OrderGuid = Guid.NewGuid(), CustomOrderNumber = "1", OrderStatus = OrderStatus.Processing, ShippingStatus = ShippingStatus.NotYetShipped, BillingAddressId = billingAddressId, CreatedOnUtc = Now
         }))[0];
         var record = (await host.InsertAsync(new CdonOrder
         {
             AccountId = account.Id, CdonOrderId = Guid.NewGuid().ToString(), OrderId = order.Id, CdonState = CdonDefaults.OrderStateCreated,
-            ImportStatus = CdonOrderImportStatus.Imported, ShipmentStatus = CdonShipmentStatus.WaitingForShipment, CreatedOnUtc = Now, UpdatedOnUtc = Now
+            ImportStatus = CdonOrderImportStatus.Imported, ShipmentStatus = CdonShipmentStatus.WaitingForShipment, CreatedOnUtc = Now.AddDays(-importedDaysAgo), UpdatedOnUtc = Now
         }))[0];
 
         return (order, record);
@@ -75,16 +81,33 @@ public class PluginStartTests(TestHost host) : IClassFixture<TestHost>
     }
 
     [Fact]
-    public async Task Uninstall_RemovesSettingsResourcesAndTasks()
+    public async Task Uninstall_RemovesSettingsResourcesTasksAndTables()
     {
-        var plugin = host.Get<CdonPlugin>();
-        await plugin.InstallAsync();
-        await plugin.UninstallAsync();
+        using var own = new TestHost();
+        var plugin = own.Get<CdonPlugin>();
+        await NopHost.InstallPluginAsync(own.Get<IServiceProvider>(), plugin);
+        await NopHost.UninstallPluginAsync(own.Get<IServiceProvider>(), plugin);
 
-        Assert.Equal(0, (await host.Get<ISettingService>().LoadSettingAsync<CdonMarketplaceSettings>()).MaxAttempts);
-        Assert.Equal(MenuKey, await host.Get<ILocalizationService>().GetResourceAsync(MenuKey));
+        Assert.Equal(0, (await own.Get<ISettingService>().LoadSettingAsync<CdonMarketplaceSettings>()).MaxAttempts);
+        Assert.Equal(MenuKey, await own.Get<ILocalizationService>().GetResourceAsync(MenuKey));
         foreach (var (name, _, _) in CdonPlugin.ScheduleTasks)
-            Assert.Null(await host.Get<IScheduleTaskService>().GetTaskByTypeAsync(CdonPlugin.GetTaskType(name)));
+            Assert.Null(await own.Get<IScheduleTaskService>().GetTaskByTypeAsync(CdonPlugin.GetTaskType(name)));
+        var tables = own.Get<DataConnection>().Query<string>("SELECT name FROM sqlite_master WHERE type = 'table'").ToList();
+        Assert.Contains("Order", tables);
+        Assert.Empty(new[] { SchemaMigration.AccountTableName, SchemaMigration.ArticleTableName, SchemaMigration.CategoryMapTableName,
+            SchemaMigration.OrderTableName, SchemaMigration.LogTableName }.Intersect(tables));
+    }
+
+    [Fact]
+    public async Task AdminMenu_GetsThePluginsEntries()
+    {
+        await host.Get<CdonPlugin>().InstallAsync();
+
+        var root = await ActivatorUtilities.CreateInstance<AdminMenu>(host.Get<IServiceProvider>()).GetRootNodeAsync();
+
+        Assert.Equal(6, root.GetItemBySystemName(CdonDefaults.SystemName).ChildNodes.Count);
+        Assert.Equal("Accounts", root.GetItemBySystemName(CdonDefaults.SystemName + ".CdonAccounts").Title);
+        Assert.NotNull(root.GetItemBySystemName("Catalog").GetItemBySystemName(CdonDefaults.SystemName + ".CdonArticles"));
     }
 
     [Theory]
@@ -116,6 +139,24 @@ public class PluginStartTests(TestHost host) : IClassFixture<TestHost>
         Assert.DoesNotContain(logs.Table.ToList(), log => log.Message == "old");
         Assert.Contains(logs.Table.ToList(), log => log.Message == "new");
         Assert.Contains(hostLogs, log => log.ShortMessage.Contains(task.Name) && log.ShortMessage.Contains("CDON plugin"));
+    }
+
+    [Fact]
+    public async Task DeletePersonalData_ClearsTheAddressesOfOrdersPastTheRetention_KeepsNewerOnes()
+    {
+        await host.Get<CdonPlugin>().InstallAsync();
+        var days = (await host.Get<ISettingService>().LoadSettingAsync<CdonMarketplaceSettings>()).PiiRetentionDays;
+        var (old, recent) = ((await host.InsertAsync(new Address { LastName = "Lee", PhoneNumber = "555", CreatedOnUtc = Now }))[0],
+            (await host.InsertAsync(new Address { LastName = "Lee", PhoneNumber = "555", CreatedOnUtc = Now }))[0]);
+        var (_, oldRecord) = await ImportedOrderAsync(_ => { }, old.Id, days + 1);
+        await ImportedOrderAsync(_ => { }, recent.Id, days - 1);
+
+        await host.Get<CdonManager>().DeletePersonalDataAsync();
+
+        var addresses = host.Get<IRepository<Address>>().Table;
+        Assert.Equal((CdonDefaults.PiiRemovedText, null), addresses.Where(a => a.Id == old.Id).AsEnumerable().Select(a => (a.LastName, a.PhoneNumber)).Single());
+        Assert.Equal(("Lee", "555"), addresses.Where(a => a.Id == recent.Id).AsEnumerable().Select(a => (a.LastName, a.PhoneNumber)).Single());
+        Assert.NotNull((await host.Get<CdonOrderService>().GetByCdonOrderIdAsync(oldRecord.CdonOrderId)).PiiDeletedOnUtc);
     }
 
     [Fact]
