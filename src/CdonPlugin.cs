@@ -371,11 +371,6 @@ public class CdonPlugin : BasePlugin, IWidgetPlugin
     }
 
     /// <summary>
-    /// Gets a value indicating whether to hide this plugin on the widget list page in the admin area
-    /// </summary>
-    public bool HideInWidgetList => true;
-
-    /// <summary>
     /// Gets a configuration page URL
     /// </summary>
     public override string GetConfigurationPageUrl()

@@ -19,7 +19,6 @@ public class CdonData
     public CdonData(IConfiguration configuration)
     {
         ProcessingDelay = TimeSpan.FromSeconds(configuration.GetValue("ProcessingSeconds", 5d));
-        HourlyQuota = configuration.GetValue("RateLimit:PerHour", 0);
         Categories = JsonConvert.DeserializeObject<List<CdonCategory>>(
             File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "categories.json")), CdonHttpClient.SerializerSettings);
     }
@@ -27,9 +26,7 @@ public class CdonData
     /// <summary>How long an article stays pending before CDON's asynchronous checks report on it.</summary>
     public TimeSpan ProcessingDelay { get; set; }
 
-    /// <summary>Requests per merchant and hour (0: no limit); <see cref="Quotas"/> overrides it per merchant.</summary>
-    public int HourlyQuota { get; set; }
-
+    /// <summary>Requests per hour of a merchant (no entry: no limit).</summary>
     public Dictionary<string, int> Quotas { get; } = new();
 
     public List<CdonCategory> Categories { get; }
@@ -53,7 +50,7 @@ public class CdonData
             if (!_usage.TryGetValue(merchantId, out var usage) || now - usage.Start >= TimeSpan.FromHours(1))
                 usage = (now, 0);
             resetAtUtc = usage.Start.AddHours(1);
-            int? quota = Quotas.TryGetValue(merchantId, out var own) ? own : HourlyQuota > 0 ? HourlyQuota : null;
+            int? quota = Quotas.TryGetValue(merchantId, out var own) ? own : null;
             if (usage.Used >= quota)
                 return false;
             _usage[merchantId] = (usage.Start, usage.Used + 1);

@@ -8,7 +8,5 @@ public abstract class BaseEntity
 
 public class NopException : Exception
 {
-    public NopException() { }
     public NopException(string message) : base(message) { }
-    public NopException(string message, Exception inner) : base(message, inner) { }
 }

@@ -3,10 +3,7 @@ namespace Nop.Core;
 
 public interface IPagedList<T> : IList<T>
 {
-    int PageIndex { get; }
-    int PageSize { get; }
     int TotalCount { get; }
-    int TotalPages { get; }
 }
 
 public class PagedList<T> : List<T>, IPagedList<T>
@@ -17,14 +14,8 @@ public class PagedList<T> : List<T>, IPagedList<T>
         pageSize = Math.Max(pageSize, 1);
         pageIndex = Math.Max(pageIndex, 0);
         TotalCount = totalCount ?? source.Count;
-        TotalPages = (TotalCount + pageSize - 1) / pageSize;
-        PageSize = pageSize;
-        PageIndex = pageIndex;
         AddRange(totalCount.HasValue ? source : source.Skip(pageIndex * pageSize).Take(pageSize));
     }
 
-    public int PageIndex { get; }
-    public int PageSize { get; }
     public int TotalCount { get; }
-    public int TotalPages { get; }
 }

@@ -14,13 +14,9 @@ public static class AsyncIQueryableExtensions
     public static Task<T> FirstOrDefaultAsync<T>(this IQueryable<T> source, Expression<Func<T, bool>> predicate) =>
         L2.FirstOrDefaultAsync(source, predicate);
 
-    public static Task<bool> AnyAsync<T>(this IQueryable<T> source) => L2.AnyAsync(source);
-
     public static Task<bool> AnyAsync<T>(this IQueryable<T> source, Expression<Func<T, bool>> predicate) => L2.AnyAsync(source, predicate);
 
     public static Task<int> CountAsync<T>(this IQueryable<T> source) => L2.CountAsync(source);
-
-    public static Task<int> CountAsync<T>(this IQueryable<T> source, Expression<Func<T, bool>> predicate) => L2.CountAsync(source, predicate);
 
     /// <summary>Reads page <paramref name="pageIndex"/> (0-based) of the query and the total row count.</summary>
     public static async Task<IPagedList<T>> ToPagedListAsync<T>(this IQueryable<T> source, int pageIndex, int pageSize)

@@ -59,8 +59,7 @@ namespace Nop.Data.Migrations
     public enum MigrationProcessType
     {
         NoMatter,
-        Installation,
-        Update
+        Installation
     }
 
     /// <summary>A migration whose version is its date ("yyyy/MM/dd HH:mm:ss:fffffff") and which runs for one kind of process.</summary>

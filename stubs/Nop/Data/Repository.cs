@@ -3,7 +3,6 @@ using System.Linq.Expressions;
 using LinqToDB;
 using LinqToDB.Data;
 using Nop.Core;
-using Nop.Core.Events;
 using Nop.Data.Mapping;
 
 namespace Nop.Data;
@@ -14,6 +13,7 @@ public class NopDataSettings
     public string ConnectionString { get; set; }
 }
 
+/// <summary>Entity access; the stand-in publishes no entity events, so publishEvent changes nothing.</summary>
 public interface IRepository<TEntity> where TEntity : BaseEntity
 {
     IQueryable<TEntity> Table { get; }
@@ -21,24 +21,19 @@ public interface IRepository<TEntity> where TEntity : BaseEntity
     Task<IList<TEntity>> GetByIdsAsync(IList<int> ids);
     Task<IList<TEntity>> GetAllAsync(Func<IQueryable<TEntity>, IQueryable<TEntity>> func = null);
     Task InsertAsync(TEntity entity, bool publishEvent = true);
-    Task InsertAsync(IList<TEntity> entities, bool publishEvent = true);
     Task UpdateAsync(TEntity entity, bool publishEvent = true);
-    Task UpdateAsync(IList<TEntity> entities, bool publishEvent = true);
     Task DeleteAsync(TEntity entity, bool publishEvent = true);
-    Task DeleteAsync(IList<TEntity> entities, bool publishEvent = true);
     Task<int> DeleteAsync(Expression<Func<TEntity, bool>> predicate, bool publishEvent = true);
 }
 
 public class EntityRepository<TEntity> : IRepository<TEntity> where TEntity : BaseEntity
 {
     private readonly DataConnection _db;
-    private readonly IEventPublisher _eventPublisher;
 
-    public EntityRepository(DataConnection db, IEventPublisher eventPublisher)
+    public EntityRepository(DataConnection db)
     {
         NopMappingSchema.Map([typeof(TEntity)]);
         _db = db;
-        _eventPublisher = eventPublisher;
     }
 
     public IQueryable<TEntity> Table => _db.GetTable<TEntity>();
@@ -62,51 +57,20 @@ public class EntityRepository<TEntity> : IRepository<TEntity> where TEntity : Ba
     {
         ArgumentNullException.ThrowIfNull(entity);
         entity.Id = await _db.InsertWithInt32IdentityAsync(entity);
-        if (publishEvent)
-            await _eventPublisher.PublishAsync(new EntityInsertedEvent<TEntity>(entity));
-    }
-
-    public async Task InsertAsync(IList<TEntity> entities, bool publishEvent = true)
-    {
-        foreach (var entity in entities)
-            await InsertAsync(entity, publishEvent);
     }
 
     public async Task UpdateAsync(TEntity entity, bool publishEvent = true)
     {
         ArgumentNullException.ThrowIfNull(entity);
         await _db.UpdateAsync(entity);
-        if (publishEvent)
-            await _eventPublisher.PublishAsync(new EntityUpdatedEvent<TEntity>(entity));
-    }
-
-    public async Task UpdateAsync(IList<TEntity> entities, bool publishEvent = true)
-    {
-        foreach (var entity in entities)
-            await UpdateAsync(entity, publishEvent);
     }
 
     public async Task DeleteAsync(TEntity entity, bool publishEvent = true)
     {
         ArgumentNullException.ThrowIfNull(entity);
         await _db.DeleteAsync(entity);
-        if (publishEvent)
-            await _eventPublisher.PublishAsync(new EntityDeletedEvent<TEntity>(entity));
     }
 
-    public async Task DeleteAsync(IList<TEntity> entities, bool publishEvent = true)
-    {
-        foreach (var entity in entities)
-            await DeleteAsync(entity, publishEvent);
-    }
-
-    public async Task<int> DeleteAsync(Expression<Func<TEntity, bool>> predicate, bool publishEvent = true)
-    {
-        if (!publishEvent)
-            return await Table.Where(predicate).DeleteAsync();
-
-        var entities = await Table.Where(predicate).ToListAsync();
-        await DeleteAsync(entities);
-        return entities.Count;
-    }
+    public async Task<int> DeleteAsync(Expression<Func<TEntity, bool>> predicate, bool publishEvent = true) =>
+        await Table.Where(predicate).DeleteAsync();
 }

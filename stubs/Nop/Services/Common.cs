@@ -36,8 +36,6 @@ namespace Nop.Services.Cms
     /// <summary>A plug-in that renders view components in widget zones.</summary>
     public interface IWidgetPlugin : IPlugin
     {
-        bool HideInWidgetList { get; }
-
         Task<IList<string>> GetWidgetZonesAsync();
 
         Type GetWidgetViewComponent(string widgetZone);

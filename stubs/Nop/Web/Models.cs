@@ -18,24 +18,21 @@ namespace Nop.Web.Framework.Models
     {
         public const int DefaultGridPageSize = 15;
         public const int PopupGridPageSize = 10;
-        public const string GridPageSizes = "10, 15, 20, 50, 100";
 
         public string Draw { get; set; }
         public int Start { get; set; }
         public int Length { get; set; } = DefaultGridPageSize;
-        public string AvailablePageSizes { get; set; }
 
         public int Page => Length > 0 ? Start / Length + 1 : 1;
         public int PageSize => Length > 0 ? Length : DefaultGridPageSize;
 
-        public void SetGridPageSize() => SetGridPageSize(DefaultGridPageSize, GridPageSizes);
-        public void SetPopupGridPageSize() => SetGridPageSize(PopupGridPageSize, GridPageSizes);
+        public void SetGridPageSize() => SetGridPageSize(DefaultGridPageSize);
+        public void SetPopupGridPageSize() => SetGridPageSize(PopupGridPageSize);
 
-        public void SetGridPageSize(int pageSize, string availablePageSizes = null)
+        public void SetGridPageSize(int pageSize)
         {
             Start = 0;
             Length = pageSize;
-            AvailablePageSizes = availablePageSizes;
         }
     }
 

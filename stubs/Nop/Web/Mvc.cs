@@ -135,7 +135,4 @@ namespace Nop.Web.Framework.Controllers
 
         public override JsonResult Json(object data) => new(data, JsonSettings);
     }
-
-    /// <summary>Base controller of plug-ins.</summary>
-    public abstract class BasePluginController : BaseController;
 }

@@ -24,11 +24,9 @@ public interface IStaticCacheManager
 {
     CacheKey PrepareKeyForDefaultCache(CacheKey cacheKey, params object[] keyObjects);
     Task<T> GetAsync<T>(CacheKey key);
-    Task<T> GetAsync<T>(CacheKey key, Func<Task<T>> acquire);
     Task SetAsync<T>(CacheKey key, T data);
     Task RemoveAsync(CacheKey cacheKey, params object[] keyObjects);
     Task RemoveByPrefixAsync(string prefix, params object[] prefixParameters);
-    Task ClearAsync();
 }
 
 /// <summary>In-memory cache shared by the whole application.</summary>
@@ -40,16 +38,6 @@ public class MemoryStaticCacheManager : IStaticCacheManager
 
     public Task<T> GetAsync<T>(CacheKey key) =>
         Task.FromResult(_entries.TryGetValue(key.Key, out var entry) && entry.ExpiresUtc > DateTime.UtcNow && entry.Value is T value ? value : default);
-
-    public async Task<T> GetAsync<T>(CacheKey key, Func<Task<T>> acquire)
-    {
-        if (_entries.TryGetValue(key.Key, out var entry) && entry.ExpiresUtc > DateTime.UtcNow && entry.Value is T value)
-            return value;
-
-        var data = await acquire();
-        await SetAsync(key, data);
-        return data;
-    }
 
     public Task SetAsync<T>(CacheKey key, T data)
     {
@@ -70,12 +58,6 @@ public class MemoryStaticCacheManager : IStaticCacheManager
         foreach (var pair in _entries.Where(pair => pair.Key.StartsWith(prefix, StringComparison.InvariantCultureIgnoreCase) ||
                      pair.Value.Prefixes.Any(p => p.StartsWith(prefix, StringComparison.InvariantCultureIgnoreCase))).ToList())
             _entries.TryRemove(pair.Key, out _);
-        return Task.CompletedTask;
-    }
-
-    public Task ClearAsync()
-    {
-        _entries.Clear();
         return Task.CompletedTask;
     }
 }

@@ -3,9 +3,9 @@ using Nop.Core.Domain.Stores;
 
 namespace Nop.Core.Domain.Catalog;
 
-public enum ProductType { SimpleProduct = 5, GroupedProduct = 10 }
+public enum ProductType { SimpleProduct = 5 }
 public enum ManageInventoryMethod { DontManageStock = 0, ManageStock = 1, ManageStockByAttributes = 2 }
-public enum LowStockActivity { Nothing = 0, DisableBuyButton = 1, Unpublish = 2 }
+public enum LowStockActivity { Nothing = 0 }
 
 public class Product : BaseEntity, IStoreMappingSupported
 {

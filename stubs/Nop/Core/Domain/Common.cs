@@ -26,7 +26,6 @@ public class GenericAttribute : BaseEntity
     public string Key { get; set; }
     public string Value { get; set; }
     public int StoreId { get; set; }
-    public DateTime? CreatedOrUpdatedDateUtc { get; set; }
 }
 
 public class AddressSettings : ISettings

@@ -26,7 +26,7 @@ namespace Nop.Core.Domain.ScheduleTasks
 
 namespace Nop.Core.Domain.Logging
 {
-    public enum LogLevel { Debug = 10, Information = 20, Warning = 30, Error = 40, Fatal = 50 }
+    public enum LogLevel { Error = 40 }
 
     public class Log : BaseEntity
     {
@@ -34,7 +34,6 @@ namespace Nop.Core.Domain.Logging
         public LogLevel LogLevel { get => (LogLevel)LogLevelId; set => LogLevelId = (int)value; }
         public string ShortMessage { get; set; }
         public string FullMessage { get; set; }
-        public int? CustomerId { get; set; }
         public DateTime CreatedOnUtc { get; set; }
     }
 }
@@ -48,29 +47,20 @@ namespace Nop.Core.Domain.Media
     }
 }
 
-namespace Nop.Core.Domain.Vendors
-{
-    public class Vendor : BaseEntity
-    {
-        public string Name { get; set; }
-        public bool Active { get; set; }
-        public bool Deleted { get; set; }
-    }
-}
-
+// The plug-in only names these types (in using aliases).
 namespace Nop.Core.Domain.Discounts
 {
-    public enum DiscountType { AssignedToOrderTotal = 1, AssignedToSkus = 2 }
+    public enum DiscountType { }
 
-    public class Discount : BaseEntity
-    {
-        public string Name { get; set; }
-        public int DiscountTypeId { get; set; }
-        public DiscountType DiscountType { get => (DiscountType)DiscountTypeId; set => DiscountTypeId = (int)value; }
-    }
+    public class Discount;
 }
 
 // The plug-in imports these namespaces but calls nothing in them; a namespace needs a type to exist.
+namespace Nop.Core.Domain.Vendors
+{
+    internal static class NamespaceHolder { }
+}
+
 namespace Nop.Core.Domain.Messages
 {
     internal static class NamespaceHolder { }

@@ -5,7 +5,7 @@ using Nop.Core.Domain.Tax;
 
 namespace Nop.Core.Domain.Orders;
 
-public enum OrderStatus { Pending = 10, Processing = 20, Complete = 30, Cancelled = 40 }
+public enum OrderStatus { Processing = 20, Complete = 30, Cancelled = 40 }
 
 public class Order : BaseEntity
 {

@@ -3,7 +3,7 @@ using Nop.Core.Configuration;
 
 namespace Nop.Core.Domain.Tax;
 
-public enum TaxDisplayType { IncludingTax = 0, ExcludingTax = 10 }
+public enum TaxDisplayType { }
 
 public class TaxCategory : BaseEntity
 {

@@ -18,18 +18,3 @@ public class EventPublisher(IServiceProvider serviceProvider) : IEventPublisher
             await consumer.HandleEventAsync(@event);
     }
 }
-
-public class EntityInsertedEvent<T>(T entity) where T : BaseEntity
-{
-    public T Entity { get; } = entity;
-}
-
-public class EntityUpdatedEvent<T>(T entity) where T : BaseEntity
-{
-    public T Entity { get; } = entity;
-}
-
-public class EntityDeletedEvent<T>(T entity) where T : BaseEntity
-{
-    public T Entity { get; } = entity;
-}
