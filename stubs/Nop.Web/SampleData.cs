@@ -31,6 +31,8 @@ public static class SampleData
         await AddAsync(services, new Store { Name = "Example store", Url = storeUrl, DisplayOrder = 1 });
         var language = await AddAsync(services, new Language { Name = "English", LanguageCulture = "en-US", Published = true, DisplayOrder = 1 });
         await AddAsync(services, new LocaleStringResource { LanguageId = language.Id, ResourceName = "Admin.Common.All", ResourceValue = "All" });
+        await AddAsync(services, new LocaleStringResource { LanguageId = language.Id, ResourceName = "Admin.Catalog.Products.List.SearchProductName", ResourceValue = "Product name" });
+        await AddAsync(services, new LocaleStringResource { LanguageId = language.Id, ResourceName = "Admin.Catalog.Products.List.SearchCategory", ResourceValue = "Category" });
 
         var primary = await AddAsync(services, new Currency { Name = "US Dollar", CurrencyCode = "USD", Rate = 1, Published = true, DisplayOrder = 1 });
         var order = 2;
