@@ -81,11 +81,15 @@ public class PluginStartTests(TestHost host) : IClassFixture<TestHost>
     }
 
     [Fact]
-    public async Task Uninstall_RemovesSettingsResourcesTasksAndTables()
+    public async Task Install_CreatesTheTablesAndIndexesUnderThePluginsNames_UninstallRemovesSettingsResourcesTasksAndTables()
     {
         using var own = new TestHost();
         var plugin = own.Get<CdonPlugin>();
         await NopHost.InstallPluginAsync(own.Get<IServiceProvider>(), plugin);
+        var indexes = own.Get<DataConnection>().Query<string>("SELECT tbl_name || ' ' || name FROM sqlite_master WHERE type = 'index' AND name NOT LIKE 'sqlite%'")
+            .Select(row => row.Split(' ')).Where(row => row[0].StartsWith("ZENDATRA_")).ToList();
+        Assert.Equal(12, indexes.Count);
+        Assert.All(indexes, index => Assert.StartsWith($"IX_{index[0]}_", index[1]));
         await NopHost.UninstallPluginAsync(own.Get<IServiceProvider>(), plugin);
 
         Assert.Equal(0, (await own.Get<ISettingService>().LoadSettingAsync<CdonMarketplaceSettings>()).MaxAttempts);

@@ -89,7 +89,7 @@ public class SchemaMigration : Migration
                 .OnColumn("CreatedOnUtc").Descending()
                 .WithOptions().NonClustered();
         }
-        AddIndex(LogTableName, "OrderId", false, "OrderId");
+        AddIndex(LogTableName, LogOrderIdIndex, false, "OrderId");
         AddIndex(LogTableName, LogProductIdIndex, false, "ProductId");
     }
 

@@ -36,7 +36,7 @@ public class CdonArticleBuilder
     protected readonly ITaxService _taxService;
 
     private readonly Dictionary<int, IList<(string Code, int LanguageId)>> _languageMapCache = new();
-    private readonly Dictionary<int, IList<string>> _variantGroupCache = new();
+    private readonly Dictionary<(int AccountId, int ProductId), IList<string>> _variantGroupCache = new();
 
     #endregion
 
@@ -562,7 +562,7 @@ public class CdonArticleBuilder
     /// </remarks>
     public virtual async Task<IList<string>> GetVariantGroupAsync(CdonAccount account, Product product)
     {
-        if (_variantGroupCache.TryGetValue(product.Id, out var cached))
+        if (_variantGroupCache.TryGetValue((account.Id, product.Id), out var cached))
             return cached;
 
         IList<string> group = null;
@@ -631,7 +631,7 @@ public class CdonArticleBuilder
                 group = names;
         }
 
-        _variantGroupCache[product.Id] = group;
+        _variantGroupCache[(account.Id, product.Id)] = group;
 
         return group;
     }

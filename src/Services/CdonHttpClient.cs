@@ -238,6 +238,10 @@ public class CdonHttpClient
                         canRetry = isIdempotent;
                         delay = TimeSpan.FromSeconds(attempt);
                     }
+                    finally
+                    {
+                        response?.Dispose();
+                    }
 
                     result.DurationMs = (int)stopwatch.ElapsedMilliseconds;
                     if (await IsDebugEnabledAsync())
@@ -249,7 +253,6 @@ public class CdonHttpClient
                             (string.IsNullOrEmpty(result.Error) ? string.Empty : Environment.NewLine + "Error: " + result.Error));
                     }
 
-                    response?.Dispose();
                     var rateLimited = result.StatusCode == 429;
                     if (!canRetry || attempt >= CdonDefaults.MaxAttemptsPerRequest || delay > CdonDefaults.MaxRetryDelay)
                     {
