@@ -17,8 +17,8 @@ namespace MelveVo.Plugin.Marketplace.Cdon.Services
 
         private static readonly SemaphoreSlim _articleSyncLock = new SemaphoreSlim(1, 1);
         private static readonly SemaphoreSlim _orderSyncLock = new SemaphoreSlim(1, 1);
-        private static readonly SemaphoreSlim _statusSyncLock = new SemaphoreSlim(1, 1);
-        private static readonly SemaphoreSlim _schedulerLock = new SemaphoreSlim(1, 1);
+        private static readonly SemaphoreSlim _priceStockLock = new SemaphoreSlim(1, 1);
+        private static readonly SemaphoreSlim _shipmentLock = new SemaphoreSlim(1, 1);
 
         #endregion
 
@@ -109,7 +109,7 @@ namespace MelveVo.Plugin.Marketplace.Cdon.Services
                 .ToList();
             result.Skipped = recordIds.Count - selected.Count;
 
-            if (!await _schedulerLock.WaitAsync(CdonDefaults.ManualRunWait))
+            if (!await _shipmentLock.WaitAsync(CdonDefaults.ManualRunWait))
             {
                 result.IsBusy = true;
                 return result;
@@ -159,7 +159,7 @@ namespace MelveVo.Plugin.Marketplace.Cdon.Services
             }
             finally
             {
-                _schedulerLock.Release();
+                _shipmentLock.Release();
             }
 
             return result;

@@ -112,7 +112,7 @@ public partial class CdonManager
     public virtual async Task<CdonRunResult> SyncPriceStockAsync(int? accountId = null, bool waitForRun = false)
     {
         var result = new CdonRunResult();
-        if (!await _statusSyncLock.WaitAsync(waitForRun ? CdonDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await _priceStockLock.WaitAsync(waitForRun ? CdonDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
             return result;
@@ -145,7 +145,7 @@ public partial class CdonManager
         }
         finally
         {
-            _statusSyncLock.Release();
+            _priceStockLock.Release();
         }
 
         return result;
@@ -168,7 +168,7 @@ public partial class CdonManager
             .ToList();
         result.Skipped = articleIds.Count - articles.Count;
 
-        if (!await _statusSyncLock.WaitAsync(CdonDefaults.ManualRunWait))
+        if (!await _priceStockLock.WaitAsync(CdonDefaults.ManualRunWait))
         {
             result.IsBusy = true;
             return result;
@@ -189,7 +189,7 @@ public partial class CdonManager
         }
         finally
         {
-            _statusSyncLock.Release();
+            _priceStockLock.Release();
         }
 
         return result;

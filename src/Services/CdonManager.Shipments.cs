@@ -141,7 +141,7 @@ public partial class CdonManager
     public virtual async Task<CdonRunResult> SendShipmentsAsync(int? accountId = null, bool waitForRun = false)
     {
         var result = new CdonRunResult();
-        if (!await _schedulerLock.WaitAsync(waitForRun ? CdonDefaults.ManualRunWait : TimeSpan.Zero)) { result.IsBusy = true; return result; }
+        if (!await _shipmentLock.WaitAsync(waitForRun ? CdonDefaults.ManualRunWait : TimeSpan.Zero)) { result.IsBusy = true; return result; }
         try
         {
             var license = await CheckLicenseAsync();
@@ -178,7 +178,7 @@ public partial class CdonManager
                 }
             }
         }
-        finally { _schedulerLock.Release(); }
+        finally { _shipmentLock.Release(); }
         return result;
     }
 }
