@@ -59,12 +59,12 @@ public partial class CdonManager
                 if (failedItem is not null && !notFound)
                 {
                     result.Failed++;
-                    var details2 = FormatBulkErrors(failedItem.Errors);
-                    article.LastError = CommonHelper.EnsureMaximumLength(details2, 4000);
+                    var errorText = FormatBulkErrors(failedItem.Errors);
+                    article.LastError = CommonHelper.EnsureMaximumLength(errorText, 4000);
                     article.LastReasons = SerializeReasons(failedItem.Errors);
                     await _articleService.UpdateArticleAsync(article);
                     await _logService.LogAsync(account, CdonLogType.Article, CdonLogLevel.Error,
-                        $"Article {article.Sku}{CdonDefaults.MessageSeparator}{details2}", details, productId: article.ProductId, sku: article.Sku);
+                        $"Article {article.Sku}{CdonDefaults.MessageSeparator}{errorText}", details, productId: article.ProductId, sku: article.Sku);
                     continue;
                 }
 

@@ -129,10 +129,10 @@ namespace MelveVo.Plugin.Marketplace.Cdon.Services
 
             foreach (var batch in preparedArticles.Chunk(CdonDefaults.BulkBatchSize))
             {
-                var (batchForceResend, batchUpdates) = await CreateArticleBatchAsync(account, batch, result);
-                updates.AddRange(batchUpdates);
+                var (stop, linked) = await CreateArticleBatchAsync(account, batch, result);
+                updates.AddRange(linked);
                 
-                if (batchForceResend)
+                if (stop)
                     return true;
             }
 

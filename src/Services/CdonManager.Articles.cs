@@ -96,17 +96,17 @@ namespace MelveVo.Plugin.Marketplace.Cdon.Services
                         if (cdonAccount.ArticleMode == ArticleMode.Automatic)
                             await EnqueueAutomaticAsync(cdonAccount);
 
-                        var runTimeLimit = Math.Max(1, settings.ArticlesPerRun);
+                        var articleLimit = Math.Max(1, settings.ArticlesPerRun);
 
                         // 1) Waiting rows
                         // 2) Changed rows: light updates, kept out of the same requests
                         // 3) Submitted rows older than a cooldown: Cdon status check, bounded per run
-                        var articles = await _articleService.GetArticlesToUploadAsync(cdonAccount.Id, DateTime.UtcNow, runTimeLimit);
+                        var articles = await _articleService.GetArticlesToUploadAsync(cdonAccount.Id, DateTime.UtcNow, articleLimit);
                         if (await CreateArticleBatchAsync(articles, cdonAccount, result, true))
                             continue;
 
-                        if (articles.Count < runTimeLimit &&
-                            await CreateArticleBatchAsync(await _articleService.GetChangedArticlesAsync(cdonAccount.Id, runTimeLimit - articles.Count), cdonAccount, result, false))
+                        if (articles.Count < articleLimit &&
+                            await CreateArticleBatchAsync(await _articleService.GetChangedArticlesAsync(cdonAccount.Id, articleLimit - articles.Count), cdonAccount, result, false))
                         {
                             continue;
                         }

@@ -26,11 +26,11 @@ public partial class CdonManager
         IList<PriceStockUpdate> updates,
         CdonRunResult result)
     {
-        var actions = new UpdateArticleRequest();
+        var request = new UpdateArticleRequest();
         foreach (var update in updates)
         {
             if (update.Prices != null)
-                actions.Actions.Add(new ArticleAction
+                request.Actions.Add(new ArticleAction
                 {
                     Sku = update.Article.Sku,
                     Action = CdonDefaults.ActionUpdatePrice,
@@ -38,7 +38,7 @@ public partial class CdonManager
                 });
 
             if (update.Stock.HasValue)
-                actions.Actions.Add(new ArticleAction
+                request.Actions.Add(new ArticleAction
                 {
                     Sku = update.Article.Sku,
                     Action = CdonDefaults.ActionUpdateQuantity,
@@ -46,7 +46,7 @@ public partial class CdonManager
                 });
         }
 
-        var response = await _cdonHttpClient.UpdateArticlesAsync(account, actions);
+        var response = await _cdonHttpClient.UpdateArticlesAsync(account, request);
         var details = response.FormatDetails();
         if (!response.IsSuccess || response.Data == null)
         {

@@ -43,7 +43,7 @@ public partial class CdonManager
             }
         }
 
-        var created = 0;
+        var queued = 0;
         var prices = 0;
         var stock = 0;
         var toRetry = new List<string>();
@@ -66,7 +66,7 @@ public partial class CdonManager
         }
 
         var lastId = 0;
-        while (created < maxUpdates && !stop)
+        while (queued < maxUpdates && !stop)
         {
             var page = articles ?? await _articleService.GetPriceStockArticlesAsync(account.Id, lastId, CdonDefaults.PriceStockPageSize);
             if (!page.Any())
@@ -85,7 +85,7 @@ public partial class CdonManager
 
             foreach (var article in page)
             {
-                if (created >= maxUpdates || stop)
+                if (queued >= maxUpdates || stop)
                     break;
 
                 try
@@ -93,26 +93,25 @@ public partial class CdonManager
                     var product = products.GetValueOrDefault(article.ProductId);
                     var combination = combinations.GetValueOrDefault(article.CombinationId);
 
-                    IList<ArticlePrice> prices2 = null;
+                    IList<ArticlePrice> articlePrices = null;
                     if (account.UploadPrices && product != null && payloadError == null)
                     {
-                        var (price, priceError) = await _articleBuilder.GetPricesAsync(account, product, combination, virtualCustomer);
-                        prices2 = price;
+                        (articlePrices, var priceError) = await _articleBuilder.GetPricesAsync(account, product, combination, virtualCustomer);
 
                         //in case the payload failed because of missing mandatory data, stop the whole run
-                        if (prices2 == null && priceError?.StartsWith(StringTable.Get("", 61961), StringComparison.InvariantCultureIgnoreCase) == true)
+                        if (articlePrices == null && priceError?.StartsWith(StringTable.Get("", 61961), StringComparison.InvariantCultureIgnoreCase) == true)
                             payloadError = priceError + StringTable.Get("", 57523);
-                        else if (prices2 == null)
+                        else if (articlePrices == null)
                             toRetry.Add(article.Sku + StringTable.Get("", 63488) + priceError);
                     }
 
-                    int? priceStock = null;
+                    int? articleStock = null;
                     if (account.UploadStock)
-                        priceStock = await _articleBuilder.GetStockAsync(account, product, combination, article.CombinationId > 0);
+                        articleStock = await _articleBuilder.GetStockAsync(account, product, combination, article.CombinationId > 0);
 
-                    var formattedPrices = CdonArticleBuilder.FormatPrices(prices2);
-                    var priceChanged = prices2 != null && (force || !string.Equals(article.LastPrices, formattedPrices, StringComparison.InvariantCultureIgnoreCase));
-                    var stockChanged = priceStock.HasValue && (force ? true : article.LastStock != priceStock);
+                    var formattedPrices = CdonArticleBuilder.FormatPrices(articlePrices);
+                    var priceChanged = articlePrices != null && (force || !string.Equals(article.LastPrices, formattedPrices, StringComparison.InvariantCultureIgnoreCase));
+                    var stockChanged = articleStock.HasValue && (force || article.LastStock != articleStock);
 
                     //push the data only when it was generated and has changed
                     if (priceChanged || stockChanged)
@@ -127,12 +126,12 @@ public partial class CdonManager
                             break;
 
                         result.Processed++;
-                        created++;
+                        queued++;
                         batch.Add(new PriceStockUpdate
                         {
                             Article = article,
-                            Prices = priceChanged ? prices2 : null,
-                            Stock = stockChanged ? priceStock : null
+                            Prices = priceChanged ? articlePrices : null,
+                            Stock = stockChanged ? articleStock : null
                         });
                         actions += weight;
                     }
