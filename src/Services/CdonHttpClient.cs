@@ -253,7 +253,7 @@ public class CdonHttpClient
                             (string.IsNullOrEmpty(result.Error) ? string.Empty : Environment.NewLine + "Error: " + result.Error));
                     }
 
-                    var rateLimited = result.StatusCode == 429;
+                    var rateLimited = result.StatusCode == (int)HttpStatusCode.TooManyRequests;
                     if (!canRetry || attempt >= CdonDefaults.MaxAttemptsPerRequest || delay > CdonDefaults.MaxRetryDelay)
                     {
                         if (rateLimited)

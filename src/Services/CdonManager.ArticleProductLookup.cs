@@ -40,17 +40,17 @@ public partial class CdonManager
 
         if (!string.IsNullOrEmpty(reference))
         {
-            Product? product = null;
-            ProductAttributeCombination? productCombinationAttribute = null;
+            Product product = null;
+            ProductAttributeCombination productCombinationAttribute = null;
 
             switch (account.ProductKey)
             {
                 case ProductKey.Gtin:
                     {
-                        product = (await _productRepository.Table
+                        product = await _productRepository.Table
                             .Where(a => !a.Deleted && a.Gtin == reference)
                             .OrderBy(a => a.Id)
-                            .FirstOrDefaultAsync())!;
+                            .FirstOrDefaultAsync();
 
                         if (!await IsProductValidForChannelAsync(product))
                         {
@@ -99,7 +99,7 @@ public partial class CdonManager
             }
 
             if (await IsProductValidForChannelAsync(product))
-                return (product!, null!);
+                return (product, null);
 
             var (mappedProduct, mappedCombination) = await GetMappedProductForChannelAsync(productCombinationAttribute);
             if (mappedProduct != null)
@@ -118,9 +118,6 @@ public partial class CdonManager
                     string.Equals(_articleBuilder.GetSku(account, attributeProduct, attributeCombination), cdonArticle.Sku?.Trim(), StringComparison.InvariantCultureIgnoreCase))
                     return (attributeProduct, attributeCombination);
             }
-
-            product = null;
-            productCombinationAttribute = null;
         }
 
         var normalizedGtin = CdonArticleBuilder.NormalizeGtin(cdonArticle.Gtin);
@@ -137,7 +134,7 @@ public partial class CdonManager
             foreach (var product in matchedProducts)
             {
                 if (await IsProductValidForChannelAsync(product))
-                    return (product, null!);
+                    return (product, null);
             }
 
             var matchedAttributes = await _productAttributeCombinationRepository.Table
@@ -153,6 +150,6 @@ public partial class CdonManager
             }
         }
 
-        return (null!, null!);
+        return (null, null);
     }
 }

@@ -62,10 +62,10 @@ namespace MelveVo.Plugin.Marketplace.Cdon.Services
 
                     //a product with attribute combinations cannot be uploaded as a single article
                     if (string.IsNullOrEmpty(skipReason) && article.CombinationId > 0 && combination == null)
-                        skipReason = $"Skipped: write the product as one article per combination instead";
+                        skipReason = "Skipped: write the product as one article per combination instead";
                     
                     if (string.IsNullOrEmpty(skipReason) && article.CombinationId == 0 && !IsSkippedProductMarker(article) && (await _productAttributeService.GetAllProductAttributeCombinationsAsync(product.Id)).Any())
-                        skipReason = $"Skipped: write the product as one article per combination instead";
+                        skipReason = "Skipped: write the product as one article per combination instead";
 
                     if (!string.IsNullOrEmpty(skipReason))
                     {
@@ -93,7 +93,7 @@ namespace MelveVo.Plugin.Marketplace.Cdon.Services
 
                     if (IsSkippedProductMarker(article))
                     {
-                        await SkipArticleAsync(account, article, article.LastError ?? $"Skipped: write the product as one article per combination instead");
+                        await SkipArticleAsync(account, article, article.LastError ?? "Skipped: write the product as one article per combination instead");
                         result.Skipped++;
                         continue;
                     }

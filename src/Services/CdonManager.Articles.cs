@@ -34,7 +34,7 @@ namespace MelveVo.Plugin.Marketplace.Cdon.Services
                     return price.Market.Trim() + ":" + amount.ToString("0.00", CultureInfo.InvariantCulture);
                 })
                 .Where(price => price is not null)
-                .ToList<string>();
+                .ToList();
             row.LastPrices = lastPrices.Any()
                 ? CommonHelper.EnsureMaximumLength(string.Join(";", lastPrices), 400)
                 : null;

@@ -79,7 +79,7 @@ public partial class CdonManager
             record.LastError = null;
             await _cdonOrderService.UpdateAsync(record);
 
-            await AddOrderNoteAsync(order.Id, $"The CDON order has been cancelled on CDON.");
+            await AddOrderNoteAsync(order.Id, "The CDON order has been cancelled on CDON.");
             await _logService.LogAsync(account, CdonLogType.Cancellation, CdonLogLevel.Information,
                 $"The CDON order {record.CdonOrderId} has been cancelled on CDON, because order {order.CustomOrderNumber} was cancelled in nopCommerce.",
                 response.FormatDetails(), order.Id, cdonOrderId: record.CdonOrderId);
@@ -91,7 +91,7 @@ public partial class CdonManager
             record.CdonState = CdonDefaults.OrderStateNotFulfilled;
             await _cdonOrderService.UpdateAsync(record);
 
-            await AddOrderNoteAsync(order.Id, $"The CDON order had already been cancelled on CDON.");
+            await AddOrderNoteAsync(order.Id, "The CDON order had already been cancelled on CDON.");
             return;
         }
 

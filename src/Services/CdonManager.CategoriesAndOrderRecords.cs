@@ -185,7 +185,7 @@ public partial class CdonManager
 
     protected static bool IsStateConflict(int statusCode, string error, string text)
     {
-        return statusCode == 403 && (error?.Contains(text, StringComparison.InvariantCultureIgnoreCase) ?? false);
+        return statusCode == (int)System.Net.HttpStatusCode.Forbidden && (error?.Contains(text, StringComparison.InvariantCultureIgnoreCase) ?? false);
     }
 
     protected virtual async Task<Language> GetOrderLanguageAsync(int storeId, string culture)

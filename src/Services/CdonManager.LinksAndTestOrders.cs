@@ -163,7 +163,7 @@ public partial class CdonManager
     #region Links
 
     /// <summary>Look up articles in the CDON seller account by SKU + GTIN and link them by ArticleId.</summary>
-    public virtual async Task<(int Linked, int Already, int Unknown, string? Error)> LinkExistingArticlesAsync(int accountId)
+    public virtual async Task<(int Linked, int Already, int Unknown, string Error)> LinkExistingArticlesAsync(int accountId)
     {
         var account = await _accountService.GetAccountByIdAsync(accountId);
         if (account == null || !CdonAccountService.HasCredentials(account))
@@ -180,7 +180,7 @@ public partial class CdonManager
         var already = 0;
         var unknown = 0;
         var lines = new List<string>();
-        string? error = null;
+        string error = null;
 
         try
         {
@@ -219,8 +219,8 @@ public partial class CdonManager
                         continue;
                     }
 
-                    CdonArticle? row;
-                    if (rowsBySku.TryGetValue(sku, out row!))
+                    CdonArticle row;
+                    if (rowsBySku.TryGetValue(sku, out row))
                     {
                         if (string.Equals(row.ArticleId, cdonArticle.Id.Trim(), StringComparison.InvariantCultureIgnoreCase))
                         {
@@ -246,7 +246,7 @@ public partial class CdonManager
 
                     if (IsSkippedProductMarker(row))
                     {
-                        await _articleService.DeleteArticleAsync(row!);
+                        await _articleService.DeleteArticleAsync(row);
                         row = null;
                     }
 

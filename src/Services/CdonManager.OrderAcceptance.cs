@@ -6,7 +6,7 @@ namespace MelveVo.Plugin.Marketplace.Cdon.Services;
 
 public partial class CdonManager
 {
-    private async Task<(string? Error, bool Stop)> AcceptOrderAsync(CdonAccount account, CdonOrder record)
+    private async Task<(string Error, bool Stop)> AcceptOrderAsync(CdonAccount account, CdonOrder record)
     {
         var response = await _cdonHttpClient.AcceptOrderAsync(account, record.CdonOrderId);
 

@@ -44,13 +44,12 @@ public partial class CdonManager
         var market = CdonDefaults.GetMarket(apiOrder.Market);
         var orderPrice = apiOrder.Price ?? apiOrder.TotalPrice ?? new OrderPrice();
         var quantity = Math.Max(1, apiOrder.Quantity);
-        var currencyService = _currencyService;
-        var primaryCurrency = await currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
+        var primaryCurrency = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
         if (primaryCurrency == null || primaryCurrency.Rate == decimal.Zero)
             throw new NopException("Primary store currency is not configured.");
 
         var apiCurrencyCode = (orderPrice.Currency ?? market?.CurrencyCode)?.Trim().ToUpperInvariant();
-        var currency = string.IsNullOrEmpty(apiCurrencyCode) ? null : await currencyService.GetCurrencyByCodeAsync(apiCurrencyCode);
+        var currency = string.IsNullOrEmpty(apiCurrencyCode) ? null : await _currencyService.GetCurrencyByCodeAsync(apiCurrencyCode);
         var exchangeRate = currency != null && currency.Rate > decimal.Zero ? currency.Rate / primaryCurrency.Rate : decimal.One;
         var unitPrice = Math.Round(orderPrice.Amount / quantity, 2);
         var unitPriceExclTax = Math.Round((orderPrice.Amount - orderPrice.VatAmount) / quantity, 2);

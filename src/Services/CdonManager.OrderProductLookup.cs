@@ -75,7 +75,7 @@ public partial class CdonManager
                     {
                         product = await _productService.GetProductByIdAsync(productId);
 
-                        if (CdonManager.IsValidOrderProduct(product))
+                        if (IsValidOrderProduct(product))
                             return (product, null);
                     }
                     break;
@@ -87,7 +87,7 @@ public partial class CdonManager
                             .OrderBy(e => e.Id)
                             .FirstOrDefaultAsync();
 
-                    if (CdonManager.IsValidOrderProduct(product))
+                    if (IsValidOrderProduct(product))
                         return (product, null);
 
                     combination =
@@ -100,7 +100,7 @@ public partial class CdonManager
                     {
                         product = await _productService.GetProductByIdAsync(combination.ProductId);
 
-                        if (CdonManager.IsValidOrderProduct(product))
+                        if (IsValidOrderProduct(product))
                             return (product, combination);
                     }
                     break;
@@ -112,7 +112,7 @@ public partial class CdonManager
                             .OrderBy(e => e.Id)
                             .FirstOrDefaultAsync();
 
-                    if (CdonManager.IsValidOrderProduct(product))
+                    if (IsValidOrderProduct(product))
                         return (product, null);
 
                     combination =
@@ -125,7 +125,7 @@ public partial class CdonManager
                     {
                         product = await _productService.GetProductByIdAsync(combination.ProductId);
 
-                        if (CdonManager.IsValidOrderProduct(product))
+                        if (IsValidOrderProduct(product))
                             return (product, combination);
                     }
                     break;
@@ -133,21 +133,21 @@ public partial class CdonManager
                 default:
                     product = await _productService.GetProductBySkuAsync(key);
 
-                    if (CdonManager.IsValidOrderProduct(product))
+                    if (IsValidOrderProduct(product))
                         return (product, null);
 
                     combination = await _productAttributeService.GetProductAttributeCombinationBySkuAsync(key);
                     break;
             }
 
-            if (CdonManager.IsValidOrderProduct(product))
+            if (IsValidOrderProduct(product))
                 return (product, null);
 
             if (combination != null)
             {
                 product = await _productService.GetProductByIdAsync(combination.ProductId);
 
-                if (CdonManager.IsValidOrderProduct(product))
+                if (IsValidOrderProduct(product))
                     return (product, combination);
             }
         }
@@ -155,7 +155,7 @@ public partial class CdonManager
         var unknownSku = CdonDefaults.UnknownProductSkuPrefix + articleSku;
         product = await _productService.GetProductBySkuAsync(unknownSku);
 
-        if (CdonManager.IsValidOrderProduct(product))
+        if (IsValidOrderProduct(product))
             return (product, null);
 
         switch (account.UnknownProductBehaviour)
@@ -164,10 +164,10 @@ public partial class CdonManager
                 {
                     var virtualProduct = await _productService.GetProductBySkuAsync(CdonDefaults.VirtualProductSku);
 
-                    if (CdonManager.IsValidOrderProduct(virtualProduct))
+                    if (IsValidOrderProduct(virtualProduct))
                         return (virtualProduct, null);
 
-                    virtualProduct = CdonManager.CreateUnpublishedProduct(CdonDefaults.VirtualProductSku, CdonDefaults.VirtualProductName, decimal.Zero);
+                    virtualProduct = CreateUnpublishedProduct(CdonDefaults.VirtualProductSku, CdonDefaults.VirtualProductName, decimal.Zero);
                     await _productService.InsertProductAsync(virtualProduct);
                     return (virtualProduct, null);
                 }
@@ -179,7 +179,7 @@ public partial class CdonManager
                     ? $"Unknown product {articleSku}".Trim()
                     : apiOrder.Title.Trim();
 
-                var unknownProduct = CdonManager.CreateUnpublishedProduct(unknownSku, name, unitPrice);
+                var unknownProduct = CreateUnpublishedProduct(unknownSku, name, unitPrice);
                 await _productService.InsertProductAsync(unknownProduct);
 
                 await _logService.LogAsync(

@@ -113,8 +113,8 @@ namespace MelveVo.Plugin.Marketplace.Cdon.Services
 
             switch (response.StatusCode)
             {
-                case 403 or 404:
-                case var code when response.IsSuccess && cdonArticle == null:
+                case (int)System.Net.HttpStatusCode.Forbidden or (int)System.Net.HttpStatusCode.NotFound:
+                case var _ when response.IsSuccess && cdonArticle == null:
                     //CDON has no matching Article.
                     //A pending Article must first be validated or rejected by the asynchronous
                     //queue, so the direct lookup is deferred until the validation window closes
@@ -166,10 +166,10 @@ namespace MelveVo.Plugin.Marketplace.Cdon.Services
                 return false;
             }
 
-            if (string.IsNullOrEmpty(article.ArticleId) && !string.IsNullOrWhiteSpace(cdonArticle!.Id))
+            if (string.IsNullOrEmpty(article.ArticleId) && !string.IsNullOrWhiteSpace(cdonArticle.Id))
                 article.ArticleId = cdonArticle.Id.Trim();
 
-            article.CdonStatus = CommonHelper.EnsureMaximumLength(cdonArticle!.Status, 20);
+            article.CdonStatus = CommonHelper.EnsureMaximumLength(cdonArticle.Status, 20);
             article.Status = string.Equals(cdonArticle.Status, CdonDefaults.ArticleStatusForSale, StringComparison.InvariantCultureIgnoreCase)
                 ? CdonArticleStatus.Active
                 : CdonArticleStatus.Inactive;
