@@ -16,9 +16,6 @@ using Nop.Services.Localization;
 
 namespace MelveVo.Plugin.Marketplace.Cdon.Services;
 
-/// <summary>
-/// Provides named methods for the business logic allocated to it.
-/// </summary>
 public partial class CdonManager
 {
     #region Methods

@@ -25,9 +25,6 @@ using Nop.Services.Tax;
 
 namespace MelveVo.Plugin.Marketplace.Cdon.Services;
 
-/// <summary>
-/// Provides a working service for carrying out the business logic for the CDON plugin.
-/// </summary>
 public partial class CdonManager
 {
     #region Methods
