@@ -48,7 +48,7 @@ public record ConfigurationModel : BaseNopModel
     [NopResourceDisplayName("Admin.MelveVo.Plugin.Marketplace.Cdon.Fields.LogMode")]
     public int LogModeId { get; set; }
     /// <summary>
-    /// SelectListItem entries for the log mode choices, presumably offered for LogModeId.
+    /// SelectListItem entries for the log mode choices offered for LogModeId.
     /// </summary>
     public IList<SelectListItem> AvailableLogModes { get; set; }
 

@@ -1,5 +1,5 @@
 /*
- * Carries one marketplace order row to the admin order list, pairing shown texts with the numeric
+ * Carries one marketplace order to the CDON panel on the admin order page, pairing shown texts with the numeric
  * ids, dates and flags behind them. As a record deriving from nopCommerce's BaseNopEntityModel, it
  * inherits an Id and compares by value.
  */
@@ -11,7 +11,7 @@ using Nop.Web.Framework.Mvc.ModelBinding;
 namespace MelveVo.Plugin.Marketplace.Cdon.Areas.Admin.Models
 {
     /// <summary>
-    /// Row in the order list
+    /// CDON panel on the admin order page
     /// </summary>
     public record OrderPanelModel : BaseNopEntityModel
     {
