@@ -5,6 +5,7 @@ using MelveVo.Plugin.Marketplace.Cdon.Services;
 using Nop.Core;
 using Nop.Services.Catalog;
 using Nop.Services.Localization;
+using Nop.Services.Security;
 using Nop.Web.Framework.Mvc.Filters;
 using Nop.Web.Framework.Models.Extensions;
 using Nop.Web.Areas.Admin.Controllers;
@@ -25,7 +26,7 @@ public class CdonCategoryMapController(ICategoryService categoryService,
     protected readonly CdonManager _cdonManager = cdonManager;
     protected readonly CdonModelFactory _modelFactory = modelFactory;
 
-    [CheckPermission("Configuration.ManagePlugins")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> List(int accountId = 0)
     {
         var model = new CategoryMapSearchModel();
@@ -36,7 +37,7 @@ public class CdonCategoryMapController(ICategoryService categoryService,
     }
 
     [HttpPost]
-    [CheckPermission("Configuration.ManagePlugins")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> MapList(CategoryMapSearchModel searchModel)
     {
         var account = await _accountService.GetAccountByIdAsync(searchModel.AccountId);
@@ -48,7 +49,7 @@ public class CdonCategoryMapController(ICategoryService categoryService,
         var categories = await _categoryService.GetAllCategoriesAsync(0, true);
         var categoriesById = categories.ToDictionary(category => category.Id);
         var maps = await _articleService.GetCategoryMapsAsync(account.Id);
-        var defaultText = await _localizationService.GetResourceAsync("MelveVo.Cdon.Main.Plugin.Default.Text");
+        var defaultText = await _localizationService.GetResourceAsync(CdonDefaults.DefaultValueText);
         var rows = new List<CategoryMapModel>();
 
         foreach (var category in categories)
@@ -62,7 +63,7 @@ public class CdonCategoryMapController(ICategoryService categoryService,
                 !breadcrumb.Contains(searchModel.SearchCategoryName.Trim(), StringComparison.InvariantCultureIgnoreCase))
                 continue;
 
-            var (inheritedCategoryId, inheritedCategoryPath, inheritedFrom) = await _articleService.GetInheritedCategoryAsync(account, category.Id);
+            var (inheritedCategoryId, inheritedCategoryPath, inheritedFromId) = await _articleService.GetInheritedCategoryAsync(account, category.Id);
             rows.Add(new CategoryMapModel
             {
                 AccountId = account.Id,
@@ -73,7 +74,7 @@ public class CdonCategoryMapController(ICategoryService categoryService,
                 CdonCategoryPath = map?.CdonCategoryPath,
                 InheritedCategoryId = inheritedCategoryId,
                 InheritedCategoryPath = inheritedCategoryPath,
-                InheritedFrom = inheritedFrom > 0 && categoriesById.TryGetValue(inheritedFrom, out var inheritedCategory)
+                InheritedFrom = inheritedFromId > 0 && categoriesById.TryGetValue(inheritedFromId, out var inheritedCategory)
                     ? inheritedCategory.Name
                     : defaultText
             });
@@ -84,7 +85,7 @@ public class CdonCategoryMapController(ICategoryService categoryService,
     }
 
     [HttpPost]
-    [CheckPermission("Configuration.ManagePlugins")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> Save(int accountId, int categoryId, string cdonCategoryId, string cdonCategoryPath)
     {
         var account = await _accountService.GetAccountByIdAsync(accountId);
@@ -108,7 +109,7 @@ public class CdonCategoryMapController(ICategoryService categoryService,
     }
 
     [HttpPost]
-    [CheckPermission("Configuration.ManagePlugins")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> SearchCategories(int accountId, string keywords)
     {
         var account = await _accountService.GetAccountByIdAsync(accountId);
@@ -141,7 +142,7 @@ public class CdonCategoryMapController(ICategoryService categoryService,
     }
 
     [HttpPost]
-    [CheckPermission("Configuration.ManagePlugins")]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
     public async Task<IActionResult> RefreshTree(int accountId)
     {
         var account = await _accountService.GetAccountByIdAsync(accountId);
