@@ -118,8 +118,8 @@ public class CdonOrderPanelViewComponent : NopViewComponent
             {
                 if (item.OrderId > 0)
                 {
-                    var innerOrder = await _orderService.GetOrderByIdAsync(item.OrderId);
-                    model.SameCheckoutOrders.Add((item.OrderId, innerOrder?.CustomOrderNumber ?? item.OrderId.ToString(CultureInfo.InvariantCulture)));
+                    var storeOrder = await _orderService.GetOrderByIdAsync(item.OrderId);
+                    model.SameCheckoutOrders.Add((item.OrderId, storeOrder?.CustomOrderNumber ?? item.OrderId.ToString(CultureInfo.InvariantCulture)));
                 }
             }
 

@@ -352,11 +352,11 @@ public class CdonAccountController : BaseAdminController
             return View(CdonDefaults.AccountView, model);
         }
 
-        var markets = $"{account.UseSandbox}:{account.MerchantId}:{CdonAccountService.GetMarkets(account).FirstOrDefault()?.Code}";
+        var connectionKey = $"{account.UseSandbox}:{account.MerchantId}:{CdonAccountService.GetMarkets(account).FirstOrDefault()?.Code}";
         await MapModelToAccountAsync(model, account);
 
-        var updatedMarkets = $"{account.UseSandbox}:{account.MerchantId}:{CdonAccountService.GetMarkets(account).FirstOrDefault()?.Code}";
-        var keyChanged = !string.Equals(markets, updatedMarkets, StringComparison.InvariantCultureIgnoreCase) || !string.IsNullOrWhiteSpace(model.ApiToken);
+        var updatedConnectionKey = $"{account.UseSandbox}:{account.MerchantId}:{CdonAccountService.GetMarkets(account).FirstOrDefault()?.Code}";
+        var keyChanged = !string.Equals(connectionKey, updatedConnectionKey, StringComparison.InvariantCultureIgnoreCase) || !string.IsNullOrWhiteSpace(model.ApiToken);
 
         await _accountService.UpdateAccountAsync(account);
         if (keyChanged)

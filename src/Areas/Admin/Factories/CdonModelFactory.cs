@@ -69,12 +69,12 @@ public class CdonModelFactory
         if (!accounts.Any(account => account.Id == accountId))
             accountId = (accounts.FirstOrDefault(account => account.Active) ?? accounts.FirstOrDefault())?.Id ?? 0;
 
-        var inactiveAccount = await _localizationService.GetResourceAsync("Admin.Plugins.Marketplace.Cdon.Account.Inactive");
+        var inactiveText = await _localizationService.GetResourceAsync("Admin.Plugins.Marketplace.Cdon.Account.Inactive");
         foreach (var account in accounts)
         {
             var displayName = GetAccountDisplayName(account);
             if (!account.Active)
-                displayName += $" {inactiveAccount}";
+                displayName += $" {inactiveText}";
 
             items.Add(new SelectListItem(displayName, account.Id.ToString(), account.Id == accountId));
         }
@@ -90,7 +90,7 @@ public class CdonModelFactory
     /// <returns>Article model</returns>
     public virtual async Task<ArticleModel> PrepareArticleModelAsync(CdonArticle article, Product product)
     {
-        var articleModel = new ArticleModel
+        return new ArticleModel
         {
             Id = article.Id,
             AccountId = article.AccountId,
@@ -122,8 +122,6 @@ public class CdonModelFactory
                 : null,
             UpdatedOn = await _dateTimeHelper.ConvertToUserTimeAsync(article.UpdatedOnUtc, DateTimeKind.Utc)
         };
-
-        return articleModel;
     }
 
     /// <summary>
