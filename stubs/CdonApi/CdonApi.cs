@@ -198,10 +198,10 @@ public class CdonHandler
         if (path == CdonDefaults.ShippingConfigurationsPath && Is("GET"))
             return (200, GetShippingConfigurations());
 
-        var categories = Regex.Match(path, "^" + Regex.Escape(CdonDefaults.CategoriesPath)
+        var categoriesRoute = Regex.Match(path, "^" + Regex.Escape(CdonDefaults.CategoriesPath)
             .Replace(@"\{0}", "(?<market>[^/]+)").Replace(@"\{1}", "(?<language>[^/]+)") + "$");
-        if (categories.Success && Is("GET"))
-            return categories.Groups["market"].Success && CdonDefaults.GetMarket(categories.Groups["market"].Value) is null
+        if (categoriesRoute.Success && Is("GET"))
+            return categoriesRoute.Groups["market"].Success && CdonDefaults.GetMarket(categoriesRoute.Groups["market"].Value) is null
                 ? (404, Error("Unknown market."))
                 : (200, _data.Categories);
 

@@ -34,7 +34,7 @@ namespace CdonApi
         /// <summary>The address the started app listens on.</summary>
         public static string GetAddress(WebApplication app)
         {
-            return app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+            return app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
         }
     }
 }

@@ -11,11 +11,11 @@ using Nop.Web.Framework.Infrastructure.Extensions;
 using Nop.Web.Framework.Mvc.Routing;
 
 var builder = WebApplication.CreateBuilder(args);
-var plugin = typeof(CdonPlugin).Assembly;
+var pluginAssembly = typeof(CdonPlugin).Assembly;
 var dataFolder = Directory.CreateDirectory(Path.Combine(builder.Environment.ContentRootPath, "App_Data")).FullName;
 
-builder.Services.AddNopHost(builder.Configuration, $"Data Source={Path.Combine(dataFolder, "nop.sqlite")}", plugin);
-builder.Services.AddControllersWithViews().AddApplicationPart(plugin).AddNopWeb()
+builder.Services.AddNopHost(builder.Configuration, $"Data Source={Path.Combine(dataFolder, "nop.sqlite")}", pluginAssembly);
+builder.Services.AddControllersWithViews().AddApplicationPart(pluginAssembly).AddNopWeb()
     .AddRazorRuntimeCompilation(options => options.FileProviders.Add(new PluginFileProvider("/Plugins/Marketplace.Cdon/", AppContext.BaseDirectory)));
 builder.Services.AddHostedService<ScheduleTaskHostedService>();
 
@@ -33,7 +33,7 @@ await using (var scope = app.Services.CreateAsyncScope())
 }
 
 app.UseRouting();
-app.UseNopStartups(plugin);
+app.UseNopStartups(pluginAssembly);
 foreach (var routeProvider in app.Services.GetServices<IRouteProvider>().OrderByDescending(provider => provider.Priority))
     routeProvider.RegisterRoutes(app);
 app.MapControllerRoute("areas", "{area:exists}/{controller}/{action=Index}/{id?}");

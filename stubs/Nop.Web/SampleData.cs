@@ -35,13 +35,13 @@ public static class SampleData
         await AddAsync(services, new LocaleStringResource { LanguageId = language.Id, ResourceName = "Admin.Catalog.Products.List.SearchCategory", ResourceValue = "Category" });
 
         var primary = await AddAsync(services, new Currency { Name = "US Dollar", CurrencyCode = "USD", Rate = 1, Published = true, DisplayOrder = 1 });
-        var order = 2;
+        var displayOrder = 2;
         foreach (var market in CdonDefaults.Markets)
         {
             if (!services.GetRequiredService<IRepository<Currency>>().Table.Any(currency => currency.CurrencyCode == market.CurrencyCode))
-                await AddAsync(services, new Currency { Name = market.CountryName, CurrencyCode = market.CurrencyCode, Rate = 10m + order, Published = true, DisplayOrder = order });
+                await AddAsync(services, new Currency { Name = market.CountryName, CurrencyCode = market.CurrencyCode, Rate = 10m + displayOrder, Published = true, DisplayOrder = displayOrder });
             await AddAsync(services, new Country { Name = market.CountryName, TwoLetterIsoCode = market.CountryCode, Published = true });
-            order++;
+            displayOrder++;
         }
         await services.GetRequiredService<ISettingService>().SaveSettingAsync(new CurrencySettings { PrimaryStoreCurrencyId = primary.Id });
 

@@ -52,9 +52,9 @@ public class HostAdminController(IRepository<Product> products, IRepository<Cate
     [HttpGet("Product/Edit/{id:int}")]
     public async Task<IActionResult> ProductEdit(int id)
     {
-        var p = await products.GetByIdAsync(id);
-        return p == null ? NotFound() : Page(new HostPage(p.Name, [("SKU", p.Sku), ("GTIN", p.Gtin), ("Price", p.Price),
-            ("Stock", p.StockQuantity), ("Inventory", p.ManageInventoryMethod), ("Published", p.Published), ("Description", p.ShortDescription)], []));
+        var product = await products.GetByIdAsync(id);
+        return product == null ? NotFound() : Page(new HostPage(product.Name, [("SKU", product.Sku), ("GTIN", product.Gtin), ("Price", product.Price),
+            ("Stock", product.StockQuantity), ("Inventory", product.ManageInventoryMethod), ("Published", product.Published), ("Description", product.ShortDescription)], []));
     }
 
     [HttpGet("Category/List")]
@@ -65,9 +65,9 @@ public class HostAdminController(IRepository<Product> products, IRepository<Cate
     [HttpGet("Category/Edit/{id:int}")]
     public async Task<IActionResult> CategoryEdit(int id)
     {
-        var c = await categories.GetByIdAsync(id);
-        return c == null ? NotFound() : Page(new HostPage(c.Name, [("Parent", c.ParentCategoryId), ("Published", c.Published)], [],
-            AdminWidgetZones.CategoryDetailsBlock, new CategoryModel { Id = c.Id }));
+        var category = await categories.GetByIdAsync(id);
+        return category == null ? NotFound() : Page(new HostPage(category.Name, [("Parent", category.ParentCategoryId), ("Published", category.Published)], [],
+            AdminWidgetZones.CategoryDetailsBlock, new CategoryModel { Id = category.Id }));
     }
 
     [HttpGet("Order/List")]
@@ -78,18 +78,18 @@ public class HostAdminController(IRepository<Product> products, IRepository<Cate
     [HttpGet("Order/Edit/{id:int}")]
     public async Task<IActionResult> OrderEdit(int id)
     {
-        var o = await orders.GetByIdAsync(id);
-        if (o == null)
+        var order = await orders.GetByIdAsync(id);
+        if (order == null)
             return NotFound();
 
         var items = orderItems.Table.Where(i => i.OrderId == id).ToList();
-        return Page(new HostPage($"Order #{o.CustomOrderNumber}", [("Status", o.OrderStatus), ("Shipping", o.ShippingStatus), ("Payment", o.PaymentStatus),
-            ("Shipping method", o.ShippingMethod), ("Total", $"{o.OrderTotal.ToString(CultureInfo.InvariantCulture)} {o.CustomerCurrencyCode}"), ("Created", o.CreatedOnUtc)], [
+        return Page(new HostPage($"Order #{order.CustomOrderNumber}", [("Status", order.OrderStatus), ("Shipping", order.ShippingStatus), ("Payment", order.PaymentStatus),
+            ("Shipping method", order.ShippingMethod), ("Total", $"{order.OrderTotal.ToString(CultureInfo.InvariantCulture)} {order.CustomerCurrencyCode}"), ("Created", order.CreatedOnUtc)], [
             Table("Items", items, ["Product", "Quantity", "Price"], i => $"/Admin/Product/Edit/{i.ProductId}",
                 i => [products.Table.Where(p => p.Id == i.ProductId).Select(p => p.Name).FirstOrDefault(), i.Quantity, i.PriceInclTax]),
             Table("Shipments", await shipmentService.GetShipmentsByOrderIdAsync(id), ["Tracking number", "Shipped"], null, s => [s.TrackingNumber, s.ShippedDateUtc]),
             Table("Notes", orderNotes.Table.Where(n => n.OrderId == id).OrderBy(n => n.Id).ToList(), ["Created", "Note"], null, n => [n.CreatedOnUtc, n.Note])],
-            AdminWidgetZones.OrderDetailsBlock, new OrderModel { Id = o.Id }, o.Id));
+            AdminWidgetZones.OrderDetailsBlock, new OrderModel { Id = order.Id }, order.Id));
     }
 
     [HttpPost("Order/Cancel/{id:int}")]
