@@ -43,7 +43,7 @@ public class AdminControllerTests(CdonJobsFixture fixture) : IClassFixture<CdonJ
     private static object Value(IActionResult result, string name)
     {
         var value = Assert.IsType<JsonResult>(result).Value;
-        return value.GetType().GetProperty(name)!.GetValue(value);
+        return value.GetType().GetProperty(name).GetValue(value);
     }
 
     private static bool Success(IActionResult result) => (bool)Value(result, "success");
@@ -165,7 +165,7 @@ public class AdminControllerTests(CdonJobsFixture fixture) : IClassFixture<CdonJ
         var result = await New<CdonAccountController>().Create(NewAccountModel(name), false, Form("save-test"));
 
         var account = Host.Get<IRepository<CdonAccount>>().Table.Single(a => a.Name == name);
-        Assert.Equal(account.Id, Assert.IsType<RedirectToActionResult>(result).RouteValues!["id"]);
+        Assert.Equal(account.Id, Assert.IsType<RedirectToActionResult>(result).RouteValues["id"]);
         Assert.Equal([NotifyType.Success, NotifyType.Success], Notifications().Select(n => n.Type));
     }
 
@@ -179,7 +179,7 @@ public class AdminControllerTests(CdonJobsFixture fixture) : IClassFixture<CdonJ
 
         Model<AccountModel>(await controller.Create(model, false, Form("save")), CdonDefaults.AccountView);
 
-        Assert.NotEmpty(controller.ModelState[nameof(AccountModel.Name)]!.Errors);
+        Assert.NotEmpty(controller.ModelState[nameof(AccountModel.Name)].Errors);
     }
 
     [Fact]
@@ -248,7 +248,7 @@ public class AdminControllerTests(CdonJobsFixture fixture) : IClassFixture<CdonJ
     {
         var article = await ArticleAsync(await AccountAsync(), await ProductAsync());
         var controller = New<CdonArticleController>();
-        Task<IActionResult> Call(List<int> ids) => (Task<IActionResult>)typeof(CdonArticleController).GetMethod(action)!.Invoke(controller, [ids]);
+        Task<IActionResult> Call(List<int> ids) => (Task<IActionResult>)typeof(CdonArticleController).GetMethod(action).Invoke(controller, [ids]);
 
         Assert.False(Success(await Call([])));
         var result = await Call([article.Id]);
@@ -268,7 +268,7 @@ public class AdminControllerTests(CdonJobsFixture fixture) : IClassFixture<CdonJ
         var product = await ProductAsync();
         await ArticleAsync(account, product);
 
-        var result = await (Task<IActionResult>)typeof(CdonArticleController).GetMethod(action)!.Invoke(New<CdonArticleController>(), [account.Id, product.Id]);
+        var result = await (Task<IActionResult>)typeof(CdonArticleController).GetMethod(action).Invoke(New<CdonArticleController>(), [account.Id, product.Id]);
 
         Assert.False(Success(result));
         Assert.Contains(await LicenceMessageAsync(), Message(result));
@@ -459,7 +459,7 @@ public class AdminControllerTests(CdonJobsFixture fixture) : IClassFixture<CdonJ
     {
         Notifications();
 
-        RedirectsTo(await (Task<IActionResult>)typeof(CdonConfigurationController).GetMethod(action)!.Invoke(New<CdonConfigurationController>(), []), "Configure");
+        RedirectsTo(await (Task<IActionResult>)typeof(CdonConfigurationController).GetMethod(action).Invoke(New<CdonConfigurationController>(), []), "Configure");
 
         var notification = Notifications().Single();
         Assert.Equal(NotifyType.Error, notification.Type);
@@ -499,7 +499,7 @@ public class AdminControllerTests(CdonJobsFixture fixture) : IClassFixture<CdonJ
     {
         var record = await OrderAsync(await AccountAsync());
 
-        var result = await (Task<IActionResult>)typeof(CdonOrderController).GetMethod(action)!.Invoke(New<CdonOrderController>(), [new List<int> { record.Id }]);
+        var result = await (Task<IActionResult>)typeof(CdonOrderController).GetMethod(action).Invoke(New<CdonOrderController>(), [new List<int> { record.Id }]);
 
         Assert.False(Success(result));
         Assert.Contains(await LicenceMessageAsync(), Message(result));
@@ -550,7 +550,7 @@ public class AdminControllerTests(CdonJobsFixture fixture) : IClassFixture<CdonJ
         var view = Assert.IsType<ViewViewComponentResult>(await New<CdonCategoryPanelViewComponent>()
             .InvokeAsync(AdminWidgetZones.CategoryDetailsBlock, new CategoryModel { Id = category.Id }));
 
-        Assert.Equal("55", Assert.IsType<CategoryPanelModel>(view.ViewData!.Model).Accounts.Single(map => map.AccountId == account.Id).CdonCategoryId);
+        Assert.Equal("55", Assert.IsType<CategoryPanelModel>(view.ViewData.Model).Accounts.Single(map => map.AccountId == account.Id).CdonCategoryId);
     }
 
     [Fact]
@@ -561,7 +561,7 @@ public class AdminControllerTests(CdonJobsFixture fixture) : IClassFixture<CdonJ
         var view = Assert.IsType<ViewViewComponentResult>(await New<CdonOrderPanelViewComponent>()
             .InvokeAsync(AdminWidgetZones.OrderDetailsBlock, new OrderModel { Id = record.OrderId }));
 
-        var model = Assert.IsType<OrderPanelModel>(view.ViewData!.Model);
+        var model = Assert.IsType<OrderPanelModel>(view.ViewData.Model);
         Assert.True(model.CanAccept && model.CanFulfil);
     }
 

@@ -76,7 +76,7 @@ public sealed class CdonJobsFixture : IAsyncLifetime
 }
 
 /// <summary>
-/// Test-only manager: exposes the code that runs behind the licence check of the gated jobs (DESIGN §7)
+/// Test-only manager: exposes the code that runs behind the licence check of the gated jobs
 /// </summary>
 public class TestCdonManager(AddressSettings addressSettings, CurrencySettings currencySettings, CustomerSettings customerSettings,
     ZENDATRALogger zendatraLogger, IAddressService addressService, ICountryService countryService, ICurrencyService currencyService,
@@ -102,7 +102,7 @@ public class TestCdonManager(AddressSettings addressSettings, CurrencySettings c
 
     /// <summary>Calls a private method of the manager (the ones the gated jobs call after their licence check)</summary>
     public Task<T> CallAsync<T>(string name, params object[] args) =>
-        (Task<T>)typeof(CdonManager).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(this, args);
+        (Task<T>)typeof(CdonManager).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(this, args);
 }
 
 public class CdonJobsTests(CdonJobsFixture fixture) : IClassFixture<CdonJobsFixture>
@@ -283,7 +283,7 @@ public class CdonJobsTests(CdonJobsFixture fixture) : IClassFixture<CdonJobsFixt
         await manager.CreateArticleBatchAsync(Rows(account, product), account, changed);
 
         Assert.Equal((0, 1), (changed.Skipped, changed.Succeeded));
-        Assert.Equal(product.Name, (string)OnCdon(account, product.Sku).Data["title"]![0]!["value"]);
+        Assert.Equal(product.Name, (string)OnCdon(account, product.Sku).Data["title"][0]["value"]);
         Assert.Equal(CdonArticleStatus.Submitted, Rows(account, product)[0].Status);
     }
 
@@ -306,7 +306,7 @@ public class CdonJobsTests(CdonJobsFixture fixture) : IClassFixture<CdonJobsFixt
         Assert.Equal((CdonArticleStatus.Active, CdonDefaults.ArticleStatusForSale), (rows[0].Status, rows[0].CdonStatus));
         Assert.Equal((CdonArticleStatus.Error, 1), (rows[1].Status, rows[1].Attempts));
         Assert.Contains(CdonHandler.InvalidCategoryCode, rows[1].LastError);
-        Assert.InRange(rows[1].NextAttemptOnUtc!.Value, DateTime.UtcNow.AddMinutes(4), DateTime.UtcNow.AddMinutes(6));
+        Assert.InRange(rows[1].NextAttemptOnUtc.Value, DateTime.UtcNow.AddMinutes(4), DateTime.UtcNow.AddMinutes(6));
         Assert.Equal(CdonArticleStatus.Removed, rows[2].Status);
 
         await manager.RefreshRowsAsync(account, Rows(account, failed), new CdonRunResult());
@@ -375,13 +375,13 @@ public class CdonJobsTests(CdonJobsFixture fixture) : IClassFixture<CdonJobsFixt
         await Host.Get<IRepository<Product>>().UpdateAsync(product, false);
         await manager.ExportDataAsync(account, new CdonRunResult(), Rows(account, product));
         Assert.Equal(CdonDefaults.ActionUpdatePrice, onCdon.Action);
-        Assert.Equal(120m, (decimal)onCdon.Data["price"]![0]!["value"]!["amount_including_vat"]);
+        Assert.Equal(120m, (decimal)onCdon.Data["price"][0]["value"]["amount_including_vat"]);
         Assert.Contains("120.00", Rows(account, product)[0].LastPrices);
 
         product.StockQuantity = 4;
         await Host.Get<IRepository<Product>>().UpdateAsync(product, false);
         await manager.ExportDataAsync(account, new CdonRunResult(), Rows(account, product));
-        Assert.Equal((CdonDefaults.ActionUpdateQuantity, 4), (onCdon.Action, (int)onCdon.Data["quantity"]!));
+        Assert.Equal((CdonDefaults.ActionUpdateQuantity, 4), (onCdon.Action, (int)onCdon.Data["quantity"]));
         Assert.Equal(4, Rows(account, product)[0].LastStock);
     }
 
@@ -401,7 +401,7 @@ public class CdonJobsTests(CdonJobsFixture fixture) : IClassFixture<CdonJobsFixt
         var record = await Host.Get<CdonOrderService>().GetByCdonOrderIdAsync(apiOrder.Id);
         var order = await Host.Get<IOrderService>().GetOrderByIdAsync(record.OrderId);
         var item = Host.Get<IRepository<OrderItem>>().Table.Single(orderItem => orderItem.OrderId == order.Id);
-        var address = await Host.Get<IAddressService>().GetAddressByIdAsync(order.ShippingAddressId!.Value);
+        var address = await Host.Get<IAddressService>().GetAddressByIdAsync(order.ShippingAddressId.Value);
         Assert.Equal((1, CdonOrderImportStatus.Imported, CdonShipmentStatus.WaitingForShipment), (result.Succeeded, record.ImportStatus, record.ShipmentStatus));
         Assert.Equal((200m, product.Id, 2), (order.OrderTotal, item.ProductId, item.Quantity));
         Assert.Equal((apiOrder.ShippingAddress.LastName, apiOrder.ShippingAddress.City), (address.LastName, address.City));
