@@ -47,7 +47,7 @@ public class ZENDATRALogger
         await _fileLock.WaitAsync();
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
             await File.AppendAllTextAsync(FilePath,
                 $"{DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)} UTC {message}{Environment.NewLine}");
         }
