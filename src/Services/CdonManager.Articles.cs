@@ -42,7 +42,7 @@ namespace MelveVo.Plugin.Marketplace.Cdon.Services
             if (!string.IsNullOrWhiteSpace(cdonArticle.ParentSku) &&
                 !string.Equals(cdonArticle.ParentSku.Trim(), cdonArticle.Sku?.Trim(), StringComparison.InvariantCultureIgnoreCase))
             {
-                row.ParentSku = CommonHelper.EnsureMaximumLength(cdonArticle.ParentSku.Trim(), 64);
+                row.ParentSku = CommonHelper.EnsureMaximumLength(cdonArticle.ParentSku.Trim(), CdonDefaults.MaxSkuLength);
             }
 
             row.Gtin = CdonArticleBuilder.NormalizeGtin(cdonArticle.Gtin) ?? row.Gtin;
